@@ -1,0 +1,98 @@
+using Microsoft.AspNetCore.Mvc;
+using DorraTor.Models;
+using System.Data.SqlClient;
+using System.Threading.Tasks;
+
+namespace DorraTor.Controllers
+{
+    public partial class FaturaController : ControllerBase
+    {
+        private async Task UpdateEvrakFaturaMasterAsync(SqlConnection conn, FaturaKaydetRequest request)
+        {
+            string updateQuery = "\r\n        UPDATE TM\r\nSET \r\n    TM.ARATOPLAM = DSUM.ARATOPLAM,\r\n    TM.KDVTUTARI = DSUM.KDVTUTARI,\r\n    TM.GENELTOPLAM = DSUM.GENELTOPLAM,\r\n    TM.ISKONTOSUZARATOPLAM = DSUM.ISKONTOSUZARATOPLAM,\r\n    TM.ISKONTOSUZKDVTUTARI = DSUM.ISKONTOSUZKDVTUTARI,\r\n    TM.ISKONTOSUZGENELTOPLAM = DSUM.ISKONTOSUZGENELTOPLAM,\r\n    TM.URUNISKONTOSUTOPLAMI = DSUM.URUNISKONTOSUTOPLAMI,\r\n    TM.MUSTERIISKONTOTOPLAMI = DSUM.MUSTERIISKONTOTOPLAMI,\r\n    TM.DOVIZTUTARI = DSUM.DOVIZTUTARI,\r\n    TM.KDV1TOPLAM = DSUM.KDV1TOPLAM,\r\n    TM.KDV2TOPLAM = DSUM.KDV2TOPLAM,\r\n    TM.KDV3TOPLAM = DSUM.KDV3TOPLAM,\r\n    TM.KDV4TOPLAM = DSUM.KDV4TOPLAM,\r\n    TM.KDV5TOPLAM = DSUM.KDV5TOPLAM,\r\n    TM.SHARATOPLAM = DSUM.SHAARATOPLAM,\r\n    TM.SHGENELTOPLAM = DSUM.SHAGENELTOPLAM,\r\n\tTM.SHKDVTUTARI = DSUM.SHAKDVTOPLAM,\r\n    TM.EVRAKISKONTOTOPLAMI = DSUM.EVRAKISKONTOTOPLAMI,\r\n    TM.KALEMADEDI = DSUM.KALEMADEDI\r\nFROM FATURAMASTER2 TM\r\nINNER JOIN (\r\n    SELECT \r\n        D.EVRAKSERI,\r\n        D.EVRAKSIRA,\r\n        D.TIPI,\r\n        D.MUSTERIKODU,\r\n        D.NORMALIADE,\r\n        SUM(D.ARATOPLAM) AS ARATOPLAM,\r\n        SUM(D.KDVTOPLAMI) AS KDVTUTARI,\r\n        --SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS GENELTOPLAM,\r\n        SUM(D.GENELTOPLAM) AS GENELTOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT) AS ISKONTOSUZARATOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZKDVTUTARI,\r\n        SUM(D.MIKTAR * D.FIYAT + D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS URUNISKONTOSUTOPLAMI,\r\n        SUM(D.ISKONTOMTUTAR) AS MUSTERIISKONTOTOPLAMI,\r\n        SUM(D.DOVIZTUTARI) AS DOVIZTUTARI,\r\n        SUM(CASE WHEN D.KDVORANI = 1 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 2 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 3 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 4 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 5 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,\r\n        SUM(D.ARATOPLAM) AS SHAARATOPLAM,\r\n\t\tSUM(D.KDVTOPLAMI) AS SHAKDVTOPLAM,\r\n        SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS SHAGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS EVRAKISKONTOTOPLAMI,\r\n        COUNT(D.ID) AS KALEMADEDI\r\n    FROM STOKHAR2 D\r\n    GROUP BY D.EVRAKSERI, D.EVRAKSIRA, D.TIPI, D.MUSTERIKODU, D.NORMALIADE\r\n) AS DSUM ON \r\n    TM.EVRAKSERI = DSUM.EVRAKSERI AND \r\n    TM.EVRAKSIRA = DSUM.EVRAKSIRA AND \r\n    TM.TIPI = DSUM.TIPI AND \r\n    TM.MUSTERIKODU = DSUM.MUSTERIKODU AND \r\n    TM.NORMALIADE = DSUM.NORMALIADE\r\nWHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.EVRAKTIPI = @EvrakTipi AND TM.TIPI = @AlisSatisTipi AND TM.MUSTERIKODU=@MusteriKodu";
+
+            using (var cmd = new SqlCommand(updateQuery, conn))
+            {
+                cmd.Parameters.AddWithValue("@DocumentSerial", request.EvrakSeri);
+                cmd.Parameters.AddWithValue("@DocumentNumber", request.EvrakSira);
+                cmd.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
+                cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
+                cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
+
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+
+
+        private async Task UpdateEvrakFaturaMasterSiparisSevkAsync(SqlConnection conn, FaturaKaydetSiparisSevkRequest request)
+        {
+            string updateQuery = "\r\n        UPDATE TM\r\nSET \r\n    TM.ARATOPLAM = DSUM.ARATOPLAM,\r\n    TM.KDVTUTARI = DSUM.KDVTUTARI,\r\n    TM.GENELTOPLAM = DSUM.GENELTOPLAM,\r\n    TM.ISKONTOSUZARATOPLAM = DSUM.ISKONTOSUZARATOPLAM,\r\n    TM.ISKONTOSUZKDVTUTARI = DSUM.ISKONTOSUZKDVTUTARI,\r\n    TM.ISKONTOSUZGENELTOPLAM = DSUM.ISKONTOSUZGENELTOPLAM,\r\n    TM.URUNISKONTOSUTOPLAMI = DSUM.URUNISKONTOSUTOPLAMI,\r\n    TM.MUSTERIISKONTOTOPLAMI = DSUM.MUSTERIISKONTOTOPLAMI,\r\n    TM.DOVIZTUTARI = DSUM.DOVIZTUTARI,\r\n    TM.KDV1TOPLAM = DSUM.KDV1TOPLAM,\r\n    TM.KDV2TOPLAM = DSUM.KDV2TOPLAM,\r\n    TM.KDV3TOPLAM = DSUM.KDV3TOPLAM,\r\n    TM.KDV4TOPLAM = DSUM.KDV4TOPLAM,\r\n    TM.KDV5TOPLAM = DSUM.KDV5TOPLAM,\r\n    TM.SHARATOPLAM = DSUM.SHAARATOPLAM,\r\n    TM.SHGENELTOPLAM = DSUM.SHAGENELTOPLAM,\r\n\tTM.SHKDVTUTARI = DSUM.SHAKDVTOPLAM,\r\n    TM.EVRAKISKONTOTOPLAMI = DSUM.EVRAKISKONTOTOPLAMI,\r\n    TM.KALEMADEDI = DSUM.KALEMADEDI\r\nFROM FATURAMASTER2 TM\r\nINNER JOIN (\r\n    SELECT \r\n        D.EVRAKSERI,\r\n        D.EVRAKSIRA,\r\n        D.TIPI,\r\n        D.MUSTERIKODU,\r\n        D.NORMALIADE,\r\n        SUM(D.ARATOPLAM) AS ARATOPLAM,\r\n        SUM(D.KDVTOPLAMI) AS KDVTUTARI,\r\n        --SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS GENELTOPLAM,\r\n        SUM(D.GENELTOPLAM) AS GENELTOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT) AS ISKONTOSUZARATOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZKDVTUTARI,\r\n        SUM(D.MIKTAR * D.FIYAT + D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS URUNISKONTOSUTOPLAMI,\r\n        SUM(D.ISKONTOMTUTAR) AS MUSTERIISKONTOTOPLAMI,\r\n        SUM(D.DOVIZTUTARI) AS DOVIZTUTARI,\r\n        SUM(CASE WHEN D.KDVORANI = 1 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 2 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 3 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 4 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 5 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,\r\n        SUM(D.ARATOPLAM) AS SHAARATOPLAM,\r\n\t\tSUM(D.KDVTOPLAMI) AS SHAKDVTOPLAM,\r\n        SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS SHAGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS EVRAKISKONTOTOPLAMI,\r\n        COUNT(D.ID) AS KALEMADEDI\r\n    FROM STOKHAR2 D\r\n    GROUP BY D.EVRAKSERI, D.EVRAKSIRA, D.TIPI, D.MUSTERIKODU, D.NORMALIADE\r\n) AS DSUM ON \r\n    TM.EVRAKSERI = DSUM.EVRAKSERI AND \r\n    TM.EVRAKSIRA = DSUM.EVRAKSIRA AND \r\n    TM.TIPI = DSUM.TIPI AND \r\n    TM.MUSTERIKODU = DSUM.MUSTERIKODU AND \r\n    TM.NORMALIADE = DSUM.NORMALIADE\r\nWHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.EVRAKTIPI = @EvrakTipi AND TM.TIPI = @AlisSatisTipi AND TM.MUSTERIKODU=@MusteriKodu";
+            using (var cmd = new SqlCommand(updateQuery, conn))
+            {
+                cmd.Parameters.AddWithValue("@DocumentSerial", request.EvrakSeri);
+                cmd.Parameters.AddWithValue("@DocumentNumber", request.EvrakSira);
+                cmd.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
+                cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
+                cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+
+        private async Task UpdateCariHareketAsync(SqlConnection conn, FaturaKaydetRequest request)
+        {
+            string updateQuery = "\r\n    UPDATE CARIHAREKETLER2 \r\n    SET \r\n        ALACAK = FATURAMASTER2.GENELTOPLAM,\r\n        DOVIZTUTARI = FATURAMASTER2.DOVIZTUTARI\r\n    FROM \r\n        FATURAMASTER2\r\n    WHERE \r\n        FATURAMASTER2.EVRAKSERI = CARIHAREKETLER2.EVRAKSERI \r\n        AND FATURAMASTER2.EVRAKSIRA = CARIHAREKETLER2.EVRAKSIRANO \r\n        AND FATURAMASTER2.MUSTERIKODU = CARIHAREKETLER2.MUSTERIKODU \r\n        AND FATURAMASTER2.EVRAKTIPI = CARIHAREKETLER2.EVRAKTIPI \r\n        AND FATURAMASTER2.EVRAKSERI = @DocumentSerial \r\n        AND FATURAMASTER2.EVRAKSIRA = @DocumentNumber \r\n        AND FATURAMASTER2.EVRAKTIPI = @EvrakTipi \r\n        AND FATURAMASTER2.TIPI = @AlisSatisTipi \r\n        AND FATURAMASTER2.MUSTERIKODU = @MusteriKodu";
+
+            if (request.AlisSatisTipi == "SATIS")
+            {
+                updateQuery = "\r\n    UPDATE CARIHAREKETLER2 \r\n    SET \r\n        BORC = FATURAMASTER2.GENELTOPLAM,\r\n        DOVIZTUTARI = FATURAMASTER2.DOVIZTUTARI\r\n    FROM \r\n        FATURAMASTER2\r\n    WHERE \r\n        FATURAMASTER2.EVRAKSERI = CARIHAREKETLER2.EVRAKSERI \r\n        AND FATURAMASTER2.EVRAKSIRA = CARIHAREKETLER2.EVRAKSIRANO \r\n        AND FATURAMASTER2.MUSTERIKODU = CARIHAREKETLER2.MUSTERIKODU \r\n        AND FATURAMASTER2.EVRAKTIPI = CARIHAREKETLER2.EVRAKTIPI \r\n        AND FATURAMASTER2.EVRAKSERI = @DocumentSerial \r\n        AND FATURAMASTER2.EVRAKSIRA = @DocumentNumber \r\n        AND FATURAMASTER2.EVRAKTIPI = @EvrakTipi \r\n        AND FATURAMASTER2.TIPI = @AlisSatisTipi \r\n        AND CARIHAREKETLER2.ACIKLAMA=@AlisSatisTipi\r\n        AND FATURAMASTER2.MUSTERIKODU = @MusteriKodu";
+            }
+
+            using (var cmd = new SqlCommand(updateQuery, conn))
+            {
+                cmd.Parameters.AddWithValue("@DocumentSerial", request.EvrakSeri);
+                cmd.Parameters.AddWithValue("@DocumentNumber", request.EvrakSira);
+                cmd.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
+                cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
+                cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
+
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+
+        private async Task UpdateCariHareketSiparisSevkAsync(SqlConnection conn, FaturaKaydetSiparisSevkRequest request)
+        {
+            string updateQuery = "\r\n    UPDATE CARIHAREKETLER2 \r\n    SET \r\n        ALACAK = FATURAMASTER2.GENELTOPLAM,\r\n        DOVIZTUTARI = FATURAMASTER2.DOVIZTUTARI\r\n    FROM \r\n        FATURAMASTER2\r\n    WHERE \r\n        FATURAMASTER2.EVRAKSERI = CARIHAREKETLER2.EVRAKSERI \r\n        AND FATURAMASTER2.EVRAKSIRA = CARIHAREKETLER2.EVRAKSIRANO \r\n        AND FATURAMASTER2.MUSTERIKODU = CARIHAREKETLER2.MUSTERIKODU \r\n        AND FATURAMASTER2.EVRAKTIPI = CARIHAREKETLER2.EVRAKTIPI \r\n        AND FATURAMASTER2.EVRAKSERI = @DocumentSerial \r\n        AND FATURAMASTER2.EVRAKSIRA = @DocumentNumber \r\n        AND FATURAMASTER2.EVRAKTIPI = @EvrakTipi \r\n        AND FATURAMASTER2.TIPI = @AlisSatisTipi \r\n        AND FATURAMASTER2.MUSTERIKODU = @MusteriKodu";
+
+            if (request.AlisSatisTipi == "SATIS")
+            {
+                updateQuery = "\r\n    UPDATE CARIHAREKETLER2 \r\n    SET \r\n        BORC = FATURAMASTER2.GENELTOPLAM,\r\n        DOVIZTUTARI = FATURAMASTER2.DOVIZTUTARI\r\n    FROM \r\n        FATURAMASTER2\r\n    WHERE \r\n        FATURAMASTER2.EVRAKSERI = CARIHAREKETLER2.EVRAKSERI \r\n        AND FATURAMASTER2.EVRAKSIRA = CARIHAREKETLER2.EVRAKSIRANO \r\n        AND FATURAMASTER2.MUSTERIKODU = CARIHAREKETLER2.MUSTERIKODU \r\n        AND FATURAMASTER2.EVRAKTIPI = CARIHAREKETLER2.EVRAKTIPI \r\n        AND FATURAMASTER2.EVRAKSERI = @DocumentSerial \r\n        AND FATURAMASTER2.EVRAKSIRA = @DocumentNumber \r\n        AND FATURAMASTER2.EVRAKTIPI = @EvrakTipi \r\n        AND FATURAMASTER2.TIPI = @AlisSatisTipi \r\n        AND CARIHAREKETLER2.ACIKLAMA=@AlisSatisTipi\r\n        AND FATURAMASTER2.MUSTERIKODU = @MusteriKodu";
+            }
+
+            using (var cmd = new SqlCommand(updateQuery, conn))
+            {
+                cmd.Parameters.AddWithValue("@DocumentSerial", request.EvrakSeri);
+                cmd.Parameters.AddWithValue("@DocumentNumber", request.EvrakSira);
+                cmd.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
+                cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
+                cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
+
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+
+        private async Task UpdateEvrakMasterByEvrakDetayaGoreAsync(SqlConnection conn, FaturaDetayModel faturaDetay)
+        {
+            string updateQuery = "\r\n        UPDATE TM\r\nSET \r\n    TM.ARATOPLAM = DSUM.ARATOPLAM,\r\n    TM.KDVTUTARI = DSUM.KDVTUTARI,\r\n    TM.GENELTOPLAM = DSUM.GENELTOPLAM,\r\n    TM.ISKONTOSUZARATOPLAM = DSUM.ISKONTOSUZARATOPLAM,\r\n    TM.ISKONTOSUZKDVTUTARI = DSUM.ISKONTOSUZKDVTUTARI,\r\n    TM.ISKONTOSUZGENELTOPLAM = DSUM.ISKONTOSUZGENELTOPLAM,\r\n    TM.URUNISKONTOSUTOPLAMI = DSUM.URUNISKONTOSUTOPLAMI,\r\n    TM.MUSTERIISKONTOTOPLAMI = DSUM.MUSTERIISKONTOTOPLAMI,\r\n    TM.DOVIZTUTARI = DSUM.DOVIZTUTARI,\r\n    TM.KDV1TOPLAM = DSUM.KDV1TOPLAM,\r\n    TM.KDV2TOPLAM = DSUM.KDV2TOPLAM,\r\n    TM.KDV3TOPLAM = DSUM.KDV3TOPLAM,\r\n    TM.KDV4TOPLAM = DSUM.KDV4TOPLAM,\r\n    TM.KDV5TOPLAM = DSUM.KDV5TOPLAM,\r\n    TM.SHARATOPLAM = DSUM.SHAARATOPLAM,\r\n    TM.SHGENELTOPLAM = DSUM.SHAGENELTOPLAM,\r\n\tTM.SHKDVTUTARI = DSUM.SHAKDVTOPLAM,\r\n    TM.EVRAKISKONTOTOPLAMI = DSUM.EVRAKISKONTOTOPLAMI,\r\n    TM.KALEMADEDI = DSUM.KALEMADEDI\r\nFROM IRSALIYEMASTER2 TM\r\nINNER JOIN (\r\n    SELECT \r\n        D.EVRAKSERI,\r\n        D.EVRAKSIRA,\r\n        D.TIPI,\r\n        D.MUSTERIKODU,\r\n        D.NORMALIADE,\r\n        SUM(D.ARATOPLAM) AS ARATOPLAM,\r\n        SUM(D.KDVTOPLAMI) AS KDVTUTARI,\r\n        SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS GENELTOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT) AS ISKONTOSUZARATOPLAM,\r\n        SUM(D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZKDVTUTARI,\r\n        SUM(D.MIKTAR * D.FIYAT + D.MIKTAR * D.FIYAT * D.KDVORANI / 100) AS ISKONTOSUZGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS URUNISKONTOSUTOPLAMI,\r\n        SUM(D.ISKONTOMTUTAR) AS MUSTERIISKONTOTOPLAMI,\r\n        SUM(D.DOVIZTUTARI) AS DOVIZTUTARI,\r\n        SUM(CASE WHEN D.KDVORANI = 1 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 2 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 3 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 4 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,\r\n        SUM(CASE WHEN D.KDVORANI = 5 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,\r\n        SUM(D.ARATOPLAM) AS SHAARATOPLAM,\r\n\t\tSUM(D.KDVTOPLAMI) AS SHAKDVTOPLAM,\r\n        SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS SHAGENELTOPLAM,\r\n        SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS EVRAKISKONTOTOPLAMI,\r\n        COUNT(D.ID) AS KALEMADEDI\r\n    FROM STOKHAR2 D\r\n    GROUP BY D.EVRAKSERI, D.EVRAKSIRA, D.TIPI, D.MUSTERIKODU, D.NORMALIADE\r\n) AS DSUM ON \r\n    TM.EVRAKSERI = DSUM.EVRAKSERI AND \r\n    TM.EVRAKSIRA = DSUM.EVRAKSIRA AND \r\n    TM.TIPI = DSUM.TIPI AND \r\n    TM.MUSTERIKODU = DSUM.MUSTERIKODU AND \r\n    TM.NORMALIADE = DSUM.NORMALIADE\r\nWHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.EVRAKTIPI = @EvrakTipi AND TM.TIPI = @AlisSatisTipi AND TM.MUSTERIKODU=@MusteriKodu";
+            using (var cmd = new SqlCommand(updateQuery, conn))
+            {
+                cmd.Parameters.AddWithValue("@DocumentSerial", faturaDetay.EvrakSeri);
+                cmd.Parameters.AddWithValue("@DocumentNumber", faturaDetay.EvrakSira);
+                cmd.Parameters.AddWithValue("@MusteriKodu", faturaDetay.MusteriKodu);
+                cmd.Parameters.AddWithValue("@AlisSatisTipi", faturaDetay.Tipi);
+                cmd.Parameters.AddWithValue("@EvrakTipi", faturaDetay.EvrakTipi);
+
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+    }
+}

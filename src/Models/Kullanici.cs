@@ -1,0 +1,7 @@
+namespace DorraTor.Models
+{
+    public class Kullanici
+    {
+        public string KULLANICIADI { get; set; }
+    }
+}

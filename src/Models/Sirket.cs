@@ -1,0 +1,7 @@
+namespace DorraTor.Models
+{
+    public class Sirket
+    {
+        public string? SIRKETKODU { get; set; }
+    }
+}
