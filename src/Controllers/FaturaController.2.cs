@@ -271,7 +271,7 @@ WHERE MUSTERIKODU = @MusteriKodu";
             return 0;
         }
 
-        private async Task<(double OtvTutari, double OtvToplami)> GetOtvTutari(SqlConnection conn, string stokKodu, double miktar)
+        private async Task<(double OtvOrani, double OtvTutari)> GetOtvTutari(SqlConnection conn, string stokKodu, double miktar)
         {
             string query = @"
 SELECT ISNULL(OTVORANI, 0) 

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using DorraTor.Models;
-using DorraTor.Services;
 using DorraTor.Helpers;
 
 namespace DorraTor.Controllers

@@ -1,0 +1,8 @@
+using System;
+
+namespace DorraTor.Models
+{
+    public class FaturaDetayModel : TeklifDetayModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DorraTor.Models
+{
+    public class FaturaKaydetRequest : TeklifKaydetRequest
+    {
+        public int MobiltegZaman { get; set; }
+    }
+}

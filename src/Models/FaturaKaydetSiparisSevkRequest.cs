@@ -1,0 +1,9 @@
+using System;
+
+namespace DorraTor.Models
+{
+    public class FaturaKaydetSiparisSevkRequest : FaturaKaydetRequest
+    {
+        public SiparisDetayModel? SiparisDetay { get; set; }
+    }
+}
