@@ -258,3 +258,22 @@ CREATE TABLE DEPOLAR (
 );
 GO
 
+-- Proforma için ortak SP (api/Fatura and api/Siparis EvrakKaydetSp): one TEKLIFMASTER row per document, each line's totals added to it.
+CREATE PROCEDURE sp_mbt_SaveProformaAndroid
+  @DocumentSerial nvarchar(50), @DocumentNumber bigint, @FicheDate datetime, @DeliveryDate datetime,
+  @FicheType nvarchar(50), @sip_cins nvarchar(50), @FicheLineNumber int, @DocumentDate datetime,
+  @SalesManCode nvarchar(50), @CustomerCode nvarchar(50), @ProductCode nvarchar(50),
+  @ProductPrice float, @ProductAmount float, @ProductUnitNumber nvarchar(50), @LineTotal float,
+  @LineDiscountTotal1 float, @LineDiscountTotal2 float, @LineDiscountTotal3 float, @LineDiscountTotal4 float,
+  @LineDiscountTotal5 float, @LineDiscountTotal6 float, @LineVatRate float, @LineVatTotal float,
+  @LineDescription1 nvarchar(250), @LineDescription2 nvarchar(250), @WareHouseNumber int,
+  @CurrencyCode nvarchar(50), @SpecialCode nvarchar(50), @CustomerAddressNumber int, @Latitude float, @Longitude float
+AS
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM TEKLIFMASTER WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber)
+    INSERT INTO TEKLIFMASTER (MUSTERIKODU, TARIH, EVRAKSERI, EVRAKSIRA, TIPI, EVRAKTIPI, ADRESNO, TESLIMTARIHI, DOVIZTIPI, OZELKOD, DEPOKODU, NORMALIADE, PLASIYERKODU)
+    VALUES (@CustomerCode, @FicheDate, @DocumentSerial, @DocumentNumber, @FicheType, 'PROFORMA', @CustomerAddressNumber, @DeliveryDate, @CurrencyCode, @SpecialCode, @WareHouseNumber, 'NORMAL', @SalesManCode);
+  UPDATE TEKLIFMASTER SET ARATOPLAM = ARATOPLAM + @LineTotal, GENELTOPLAM = GENELTOPLAM + @LineTotal + @LineVatTotal
+  WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber;
+END
+GO

@@ -423,7 +423,7 @@ WHERE STOKKODU = @StokKodu";
                 cmd.Parameters.AddWithValue("@SHAraToplam", satirAraToplam);
                 cmd.Parameters.AddWithValue("@SHKdvTutari", satirKdvTutari);
                 cmd.Parameters.AddWithValue("@SHGenelToplam", satirGenelToplam);
-                cmd.Parameters.AddWithValue("@Zaman", request.NorveliaZaman);
+                cmd.Parameters.AddWithValue("@Zaman", request.MobiltegZaman);
                 cmd.Parameters.AddWithValue("@NormalIade", request.NormalIade);
                 cmd.Parameters.AddWithValue("@KalemAdedi", request.KalemAdedi);
                 cmd.Parameters.AddWithValue("@TeslimTarihi", request.Teslimtarihi);

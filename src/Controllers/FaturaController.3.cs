@@ -104,7 +104,7 @@ namespace DorraTor.Controllers
                 cmd.Parameters.AddWithValue("@SHAraToplam", satirAraToplam);
                 cmd.Parameters.AddWithValue("@SHKdvTutari", satirKdvTutari);
                 cmd.Parameters.AddWithValue("@SHGenelToplam", satirGenelToplam);
-                cmd.Parameters.AddWithValue("@Zaman", request.NorveliaZaman);
+                cmd.Parameters.AddWithValue("@Zaman", request.MobiltegZaman);
                 cmd.Parameters.AddWithValue("@NormalIade", request.NormalIade);
                 cmd.Parameters.AddWithValue("@KalemAdedi", request.KalemAdedi);
                 cmd.Parameters.AddWithValue("@TeslimTarihi", request.Teslimtarihi);

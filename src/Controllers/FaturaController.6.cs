@@ -230,7 +230,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@OtvToplami", otvTutari);
                 cmd.Parameters.AddWithValue("@MasterGuid", request.MasterGuid);
                 cmd.Parameters.AddWithValue("@DetayGuid", request.DetayGuid);
-                cmd.Parameters.AddWithValue("@NorveliaZaman", request.NorveliaZaman);
+                cmd.Parameters.AddWithValue("@NorveliaZaman", request.MobiltegZaman);
                 cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
                 cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
                 cmd.Parameters.AddWithValue("@GirisCikisTipi", request.GirisCikisTipi);

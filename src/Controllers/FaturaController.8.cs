@@ -121,10 +121,6 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
                              SET YAZDIRMASAYISI = YAZDIRMASAYISI + 1 
                              WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira 
                              AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi 
-                             AND NORMALIADE = @NormalIade ; UPDATE STOKHAR2 
-                             SET YAZDIRMASAYISI = YAZDIRMASAYISI + 1 
-                             WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira 
-                             AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi 
                              AND NORMALIADE = @NormalIade";
 
             using (var conn = new SqlConnection(connectionString))
