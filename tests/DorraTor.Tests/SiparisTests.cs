@@ -1,0 +1,99 @@
+using System.Net;
+
+namespace DorraTor.Tests
+{
+    public class SiparisTests : IClassFixture<ApiFixture>
+    {
+        readonly ApiFixture _f;
+        public SiparisTests(ApiFixture f) { _f = f; }
+
+        static Dictionary<string, object?> Satir(string seri, string stok, double miktar, double fiyat, double kdvOrani)
+        {
+            double toplam = miktar * fiyat;
+            return new()
+            {
+                ["KullaniciAdi"] = "T01", ["LisansNumarasi"] = "LIS-T01", ["SirketAdi"] = "TEST",
+                ["EvrakSeri"] = seri, ["EvrakSira"] = 1, ["AlisSatisTipi"] = "SATIS", ["GirisCikisTipi"] = "CIKIS", ["EvrakTipi"] = "SIPARIS", ["NormalIade"] = "NORMAL",
+                ["EvrakTarihi"] = new DateTime(2026, 3, 10, 9, 0, 0), ["Teslimtarihi"] = new DateTime(2026, 3, 12), ["OdemeTarihi"] = new DateTime(2026, 4, 10),
+                ["MusteriKodu"] = "M1", ["StokKodu"] = stok, ["BirimKodu"] = "ADET", ["Miktar"] = miktar, ["Fiyat"] = fiyat, ["SatirToplami"] = toplam,
+                ["SatirKdvOrani"] = kdvOrani, ["SatirKdvToplami"] = toplam * kdvOrani / 100, ["DovizTipi"] = "TL", ["DovizKuru"] = 1, ["DepoKodu"] = 1,
+                ["FisNo"] = seri + "1", ["Aciklama"] = "", ["OdemeTipi"] = "NAKIT", ["OzelKod"] = "",
+            };
+        }
+
+        static string Evrak(string seri, string sira = "1", string tipi = "SIPARIS") =>
+            $"{ApiFixture.Kimlik}&evrakSeri={seri}&evrakSira={sira}&musteriKodu=M1&alisSatisTipi=SATIS&evrakTipi={tipi}&normalIade=NORMAL";
+
+        double GenelToplam(string seri) => Convert.ToDouble(_f.Sql($"SELECT GENELTOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = '{seri}'"));
+
+        [Fact]
+        public async Task EvrakKaydetVeGuncelle_BaslikSatirlariIzler_ZiyaretYazilir()
+        {
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S1", 10, 5, 20));
+            Assert.Equal(60, GenelToplam("SK"));
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S2", 4, 10, 10));
+            Assert.Equal(104, GenelToplam("SK"));
+            Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
+            Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM ZIYARET WHERE EVRAKSERI = 'SK' AND ACIKLAMA = 'Siparis Başladı'"));
+
+            var degisen = Satir("SK", "S2", 8, 10, 10);
+            degisen["ID"] = Convert.ToInt32(_f.Sql("SELECT ID FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK' AND STOKKODU = 'S2'"));
+            await _f.Post("/api/Siparis/EvrakGuncelle", degisen);
+            Assert.Equal(8, Convert.ToDouble(_f.Sql("SELECT MIKTAR FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK' AND STOKKODU = 'S2'")));
+            Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
+            Assert.Equal(148, GenelToplam("SK"));
+        }
+
+        [Fact]
+        public async Task EvrakAc_KendiSiparisiVeOnayliErpSiparisi_BilinmeyenEvrak404()
+        {
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SA", "S2", 3, 10, 20));
+            var master = await _f.Get("/api/Siparis/GetEvrakMaster?" + Evrak("SA"));
+            Assert.Equal(36, master.GetProperty("genelToplam").GetDouble());
+            Assert.Equal("Test Bakkal", master.GetProperty("unvan").GetString());
+            var satir = Assert.Single((await _f.Get("/api/Siparis/GetEvrakDetay?" + Evrak("SA"))).EnumerateArray());
+            Assert.Equal("Test Kola", satir.GetProperty("stokAdi").GetString());
+            Assert.Equal(3, satir.GetProperty("miktar").GetDouble());
+
+            foreach (var yol in new[] { "GetEvrakDetayOnayli", "GetEvrakDetaySiparisSevk" })
+            {
+                var erp = await _f.Get($"/api/Siparis/{yol}?" + Evrak("ERP", "77"));
+                Assert.Equal(new[] { "S1", "S2" }, erp.EnumerateArray().Select(s => s.GetProperty("stokKodu").GetString()).OrderBy(s => s));
+                Assert.Contains(erp.EnumerateArray(), s => s.GetProperty("stokAdi").GetString() == "Test Su" && s.GetProperty("miktar").GetDouble() == 10);
+                Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.GetAsync($"/api/Siparis/{yol}?" + Evrak("YOK"))).StatusCode);
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.GetAsync("/api/Siparis/GetEvrakMaster?" + Evrak("YOK"))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.GetAsync("/api/Siparis/GetEvrakDetay?" + Evrak("YOK"))).StatusCode);
+        }
+
+        [Fact]
+        public async Task Silme_SatirSilinceBaslikIzler_SonSatirlaBaslikSilinir_EvrakSil()
+        {
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S1", 10, 5, 20));
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S2", 2, 10, 20));
+            var ilk = Convert.ToInt32(_f.Sql("SELECT MIN(ID) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
+            Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={ilk}&{ApiFixture.Kimlik}")).StatusCode);
+            Assert.Equal(24, GenelToplam("SX"));
+            var son = Convert.ToInt32(_f.Sql("SELECT ID FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
+            Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={son}&{ApiFixture.Kimlik}")).StatusCode);
+            Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SX'"));
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={son}&{ApiFixture.Kimlik}")).StatusCode);
+
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SY", "S1", 1, 5, 20));
+            Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync("/api/Siparis/DeleteEvrak?" + Evrak("SY"))).StatusCode);
+            Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SY'"));
+            Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SY'"));
+        }
+
+        [Fact]
+        public async Task Yazdirma_BaslikVeSatirlarBirArtar_BilinmeyenEvrak404()
+        {
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SP", "S1", 1, 5, 20));
+            string evrak = $"{ApiFixture.Kimlik}&evrakSeri=SP&evrakSira=1&alisSatisTipi=SATIS&evrakTipi=SIPARIS&normalIade=NORMAL";
+            Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.PostAsync("/api/Siparis/SetEvrakYazdirildi?" + evrak, null)).StatusCode);
+            Assert.Equal(1, _f.Sql("SELECT YAZDIRMASAYISI FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SP'"));
+            Assert.Equal(1, _f.Sql("SELECT YAZDIRMASAYISI FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SP'"));
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.PostAsync("/api/Siparis/SetEvrakYazdirildi?" + evrak.Replace("=SP", "=YOK"), null)).StatusCode);
+        }
+    }
+}
