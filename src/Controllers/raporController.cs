@@ -59,7 +59,7 @@ namespace DorraTor.Controllers
                                  FROM ROTA R WITH(NOLOCK)
                                  WHERE R.PLASIYERKODU = @KullaniciAdi AND CHARINDEX(@Gun, R.ZIYARETGUNLERI) > 0";
                 string ziyaretQuery = "declare @Gun int\r\ndeclare @Bugun int\r\nDeclare @ArananTarih Date\r\nset @Gun=" + gun.ToString() + "\r\n";
-                  ziyaretQuery += "set @Bugun =DATEPART ( DW , GETDATE()) -1\r\nif @Gun=@Bugun set @ArananTarih=GETDATE()\r\nif @Gun<@Bugun set @ArananTarih =GETDATE()-(@Bugun-@Gun)\r\nif @Gun>@Bugun set @ArananTarih =GETDATE()+(@Bugun-@Gun)\r\nSELECT ZIYARETSAYISI=COUNT(DISTINCT MUSTERIKODU) FROM ZIYARET WITH(NOLOCK) where  CAST(TARIH AS DATE)=CAST(@ArananTarih AS DATE) AND PLASIYERKODU = @KullaniciAdi";
+                  ziyaretQuery += "set @Bugun =DATEPART ( DW , GETDATE()) -1\r\nif @Gun=@Bugun set @ArananTarih=GETDATE()\r\nif @Gun<@Bugun set @ArananTarih =GETDATE()-(@Bugun-@Gun)\r\nif @Gun>@Bugun set @ArananTarih =GETDATE()+(@Gun-@Bugun)\r\nSELECT ZIYARETSAYISI=COUNT(DISTINCT MUSTERIKODU) FROM ZIYARET WITH(NOLOCK) where  CAST(TARIH AS DATE)=CAST(@ArananTarih AS DATE) AND PLASIYERKODU = @KullaniciAdi";
 
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
@@ -1124,7 +1124,7 @@ namespace DorraTor.Controllers
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
                 string ziyaretRaporuQuery = @"
-        SELECT 
+        SELECT DISTINCT
             Z.ID, 
             Z.MUSTERIKODU, 
             M.UNVAN,          

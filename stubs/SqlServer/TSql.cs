@@ -379,6 +379,7 @@ namespace SqlServerStandIn
                         foreach (var arg in args) { var tip = Cikar(arg, sutunTipi); if (tip != null) return tip; }
                         return null;
                 }
+                return null;
             }
             if (e[0].Is("CASE"))
             {
@@ -386,18 +387,25 @@ namespace SqlServerStandIn
                 int son = Bul(e, th + 1, e.Count, "WHEN", "ELSE", "END");
                 return Cikar(e.GetRange(th + 1, son - th - 1), sutunTipi);
             }
-            if (e.Any(x => x.Kind == 's' || x.Text == "||")) return SqlTip.NVarChar;
             SqlTip? ilk = null;
-            bool ondalik = false;
+            bool ondalik = false, metin = false;
             for (int i = 0; i < e.Count; i++)
             {
                 SqlTip? tip = null;
-                if (e[i].Kind == 'i' && (i + 1 >= e.Count || (e[i + 1].Text != "." && e[i + 1].Text != "(")) && (i == 0 || e[i - 1].Text == "." || e[i - 1].Kind == 'o'))
-                    tip = sutunTipi(e[i].Text);
+                int ac = e[i].Text == "(" && e[i].Kind == 'o' ? i : e[i].Kind == 'i' && i + 1 < e.Count && e[i + 1].Text == "(" ? i + 1 : -1;
+                if (ac >= 0)
+                {
+                    int k = Kapanis(e, ac);
+                    tip = Cikar(e.GetRange(i, k - i + 1), sutunTipi);
+                    i = k;
+                }
+                else if (e[i].Kind == 's' || e[i].Text == "||") metin = true;
+                else if (e[i].Kind == 'i' && (i + 1 >= e.Count || e[i + 1].Text != ".")) tip = sutunTipi(e[i].Text);
                 else if (e[i].Kind == 'n') tip = e[i].Text.Contains('.') ? SqlTip.Float : SqlTip.Int;
                 if (tip == SqlTip.Float) ondalik = true;
                 ilk ??= tip;
             }
+            if (metin) return SqlTip.NVarChar;
             return ondalik ? SqlTip.Float : ilk;
         }
 
