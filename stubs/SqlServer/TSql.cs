@@ -15,7 +15,6 @@ namespace SqlServerStandIn
         public int Pos, End;
         public Tok(char kind, string text, int pos = 0, int end = 0) { Kind = kind; Text = text; Pos = pos; End = end; }
         public bool Is(string word) => (Kind == 'i' || Kind == 'o') && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
-        public override string ToString() => Text;
     }
 
     public sealed class SonucKumesi
@@ -534,7 +533,7 @@ namespace SqlServerStandIn
         {
             using var cmd = _conn.CreateCommand();
             cmd.CommandText = "SELECT GOVDE FROM TDS_PROSEDURLER WHERE AD = $ad";
-            cmd.Parameters.AddWithValue("$ad", ad.Replace("[", "").Replace("]", "").Replace("dbo.", "", StringComparison.OrdinalIgnoreCase));
+            cmd.Parameters.AddWithValue("$ad", ad);
             return cmd.ExecuteScalar() as string;
         }
 
@@ -602,7 +601,7 @@ namespace SqlServerStandIn
             }
             catch (SqliteException ex)
             {
-                throw new TSqlHatasi(ex.SqliteErrorCode == 19 ? 2627 : 102, ex.Message + " [" + cmd.CommandText + "]");
+                throw new TSqlHatasi(ex.SqliteErrorCode == 19 ? 2627 : 102, ex.Message);
             }
         }
     }

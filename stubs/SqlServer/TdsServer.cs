@@ -146,9 +146,6 @@ namespace SqlServerStandIn
                             await MesajYaz(s, 0x04, w.Bayt(), paketBoyu);
                             paketBoyu = istenen;
                             continue;
-                        case 0x06: // ATTENTION
-                            w.Done(0xFD, 0x20, 0, 0);
-                            break;
                         case 0x01: // SQL batch
                         case 0x03: // RPC
                             if ((durum & 0x08) != 0) w.SifirlamaOnayi();
@@ -270,10 +267,9 @@ namespace SqlServerStandIn
                 byte tip = Byte();
                 switch (tip)
                 {
-                    case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+                    case 0xE7:
                         int max = UShort();
                         _y += 5; // collation
-                        bool unicode = tip == 0xE7 || tip == 0xEF;
                         byte[]? veri;
                         if (max == 0xFFFF)
                         {
@@ -290,7 +286,7 @@ namespace SqlServerStandIn
                             int n = UShort();
                             veri = n == 0xFFFF ? null : Al(n);
                         }
-                        return veri == null ? null : unicode ? Encoding.Unicode.GetString(veri) : Encoding.Latin1.GetString(veri);
+                        return veri == null ? null : Encoding.Unicode.GetString(veri);
                     case 0x26: case 0x6D: case 0x68: case 0x6F:
                         Byte();
                         int uz = Byte();
@@ -298,12 +294,10 @@ namespace SqlServerStandIn
                         var d = Al(uz);
                         return tip switch
                         {
-                            0x26 => uz switch { 1 => (long)d[0], 2 => BinaryPrimitives.ReadInt16LittleEndian(d), 4 => BinaryPrimitives.ReadInt32LittleEndian(d), _ => BinaryPrimitives.ReadInt64LittleEndian(d) },
-                            0x6D => uz == 4 ? BitConverter.ToSingle(d) : BitConverter.ToDouble(d),
+                            0x26 => uz == 4 ? BinaryPrimitives.ReadInt32LittleEndian(d) : BinaryPrimitives.ReadInt64LittleEndian(d),
+                            0x6D => BitConverter.ToDouble(d),
                             0x68 => d[0] != 0,
-                            _ => uz == 8
-                                ? new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadInt32LittleEndian(d)).AddMilliseconds(BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(4)) * 10.0 / 3)
-                                : new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadUInt16LittleEndian(d)).AddMinutes(BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(2))),
+                            _ => new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadInt32LittleEndian(d)).AddMilliseconds(BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(4)) * 10.0 / 3),
                         };
                     default:
                         throw new TSqlHatasi(8016, $"The stand-in does not read parameters of TDS type 0x{tip:X2}.");
