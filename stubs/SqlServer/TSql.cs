@@ -229,9 +229,7 @@ namespace SqlServerStandIn
         /// <summary>`alias = expr` in a select list becomes `expr AS alias`.</summary>
         static void SecimListesi(List<Tok> t, int sel)
         {
-            int bas = sel + 1;
-            if (bas < t.Count && t[bas].Is("DISTINCT")) bas++;
-            int son = SecimSonu(t, bas);
+            var (bas, son) = SecimAraligi(t, sel);
             var ogeler = Virgulle(t, bas, son);
             if (!ogeler.Any(o => o.Count > 2 && o[0].Kind == 'i' && o[1].Text == "=")) return;
             var yeni = new List<Tok>();
@@ -249,6 +247,14 @@ namespace SqlServerStandIn
             }
             t.RemoveRange(bas, son - bas);
             t.InsertRange(bas, yeni);
+        }
+
+        /// <summary>Where the select list of the SELECT at sel starts (after DISTINCT) and ends.</summary>
+        static (int bas, int son) SecimAraligi(List<Tok> t, int sel)
+        {
+            int bas = sel + 1;
+            if (bas < t.Count && t[bas].Is("DISTINCT")) bas++;
+            return (bas, SecimSonu(t, bas));
         }
 
         static int SecimSonu(List<Tok> t, int bas)
@@ -412,9 +418,8 @@ namespace SqlServerStandIn
         {
             int sel = Bul(t, 0, t.Count, "SELECT");
             if (sel < 0) return new();
-            int bas = sel + 1;
-            if (bas < t.Count && t[bas].Is("DISTINCT")) bas++;
-            return Virgulle(t, bas, SecimSonu(t, bas));
+            var (bas, son) = SecimAraligi(t, sel);
+            return Virgulle(t, bas, son);
         }
 
         public static object? Deger(object? v) => v switch

@@ -315,15 +315,15 @@ namespace SqlServerStandIn
             void I64(long v) { Span<byte> s = stackalloc byte[8]; BinaryPrimitives.WriteInt64LittleEndian(s, v); _m.Write(s); }
             void BMetin(string s) { B((byte)s.Length); _m.Write(Encoding.Unicode.GetBytes(s)); }
 
-            static byte[] Parca(Action<Yazici> yaz) { var y = new Yazici(); yaz(y); return y.Bayt(); }
-            void Uzunluklu(byte token, Action<Yazici> yaz) { var b = Parca(yaz); B(token); U16(b.Length); _m.Write(b); }
+            // SQL_Latin1_General_CP1_CI_AS
+            static readonly byte[] Harman = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+            void Uzunluklu(byte token, Action<Yazici> yaz) { var y = new Yazici(); yaz(y); var b = y.Bayt(); B(token); U16(b.Length); _m.Write(b); }
 
             public void Done(byte token, ushort durum, byte komut, long sayi) { B(token); U16(durum); U16(komut); I64(sayi); }
             public void DonusDurumu(int v) { B(0x79); I32(v); }
             public void OrtamDegisikligi(byte tip, string yeni, string eski) => Uzunluklu(0xE3, y => { y.B(tip); y.BMetin(yeni); y.BMetin(eski); });
             public void SifirlamaOnayi() => Uzunluklu(0xE3, y => { y.B(18); y.B(0); y.B(0); });
-            // SQL_Latin1_General_CP1_CI_AS
-            public void Harmanlama() => Uzunluklu(0xE3, y => { y.B(7); y.B(5); y._m.Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); y.B(0); });
+            public void Harmanlama() => Uzunluklu(0xE3, y => { y.B(7); y.B(5); y._m.Write(Harman); y.B(0); });
             public void GirisOnayi() => Uzunluklu(0xAD, y => { y.B(1); y._m.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 }); y.BMetin("DorraTor SQL Server stand-in"); y._m.Write(new byte[] { 16, 0, 0, 0 }); });
 
             public void Hata(int no, string mesaj, byte sinif) => Uzunluklu(0xAA, y =>
@@ -349,7 +349,7 @@ namespace SqlServerStandIn
                         case SqlTip.Bit: B(0x68); B(1); break;
                         case SqlTip.DateTime: B(0x6F); B(8); break;
                         case SqlTip.Numeric: B(0x6C); B(17); B(38); B(0); break;
-                        default: B(0xE7); U16(8000); _m.Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); break;
+                        default: B(0xE7); U16(8000); _m.Write(Harman); break;
                     }
                     BMetin(k.Adlar[i]);
                 }
