@@ -430,7 +430,7 @@ WHERE STOKKODU = @StokKodu";
                 cmd.Parameters.AddWithValue("@KdvDahilMi", 0);
                 cmd.Parameters.AddWithValue("@ProjeKodu", string.Empty);
                 cmd.Parameters.AddWithValue("@YetkiKodu", string.Empty);
-                cmd.Parameters.AddWithValue("@DovizKodu", request.DovizKuru);
+                cmd.Parameters.AddWithValue("@DovizKodu", request.DovizTipi);
                 cmd.Parameters.AddWithValue("@KosulKodu", string.Empty);
                 cmd.Parameters.AddWithValue("@Enlem", request.Enlem);
                 cmd.Parameters.AddWithValue("@Boylam", request.Boylam);

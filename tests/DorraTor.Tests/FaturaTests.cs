@@ -44,6 +44,8 @@ namespace DorraTor.Tests
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM ZIYARET WHERE EVRAKSERI = 'FK' AND ACIKLAMA = 'Fatura Başladı' AND MUSTERIKODU = 'M1' AND PLASIYERKODU = 'T01'"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM IRSALIYEMASTER2 WHERE EVRAKSERI = 'FK' AND ISNULL(ZAMAN, 0) = 0"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM FATURAMASTER2 WHERE EVRAKSERI = 'FK' AND ISNULL(ZAMAN, 0) = 0"));
+            foreach (var tablo in new[] { "IRSALIYEMASTER2", "FATURAMASTER2" })
+                Assert.Equal(1, _f.Sql($"SELECT COUNT(*) FROM {tablo} WHERE EVRAKSERI = 'FK' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 10"));
         }
 
         [Fact]
@@ -103,6 +105,8 @@ namespace DorraTor.Tests
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM ZIYARET WHERE EVRAKSERI = 'FS'"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM IRSALIYEMASTER2 WHERE EVRAKSERI = 'FS' AND ISNULL(ZAMAN, 0) = 0"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM STOKHAR2 WHERE EVRAKSERI = 'FS' AND ISNULL(ZAMAN, 0) = 0"));
+            foreach (var tablo in new[] { "IRSALIYEMASTER2", "FATURAMASTER2" })
+                Assert.Equal(1, _f.Sql($"SELECT COUNT(*) FROM {tablo} WHERE EVRAKSERI = 'FS' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 4"));
         }
 
         [Fact]
@@ -128,11 +132,13 @@ namespace DorraTor.Tests
         public async Task Silme_SatirSilinceBasliklarIzler_SonSatirlaBaslikVeCariSilinir_EvrakSil()
         {
             await _f.Post("/api/Fatura/EvrakKaydet", Satir("FX", "S1", 10, 5, 20));
-            await _f.Post("/api/Fatura/EvrakKaydet", Satir("FX", "S2", 2, 10, 20));
+            await _f.Post("/api/Fatura/EvrakKaydet", Satir("FX", "S2", 2, 10, 20, iskonto1: 10));
             var ilk = Convert.ToInt32(_f.Sql("SELECT MIN(ID) FROM STOKHAR2 WHERE EVRAKSERI = 'FX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Fatura/DeleteEvrakDetay?id={ilk}&{ApiFixture.Kimlik}")).StatusCode);
-            Assert.Equal(24, Toplam("IRSALIYEMASTER2", "FX"));
-            Assert.Equal(24, Toplam("FATURAMASTER2", "FX"));
+            Assert.Equal(21.6, Toplam("IRSALIYEMASTER2", "FX"), 6);
+            Assert.Equal(21.6, Toplam("FATURAMASTER2", "FX"), 6);
+            Assert.Equal(3.6, Toplam("IRSALIYEMASTER2", "FX", "KDV4TOPLAM"), 6);
+            Assert.Equal(3.6, Toplam("FATURAMASTER2", "FX", "KDV4TOPLAM"), 6);
 
             var son = Convert.ToInt32(_f.Sql("SELECT ID FROM STOKHAR2 WHERE EVRAKSERI = 'FX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Fatura/DeleteEvrakDetay?id={son}&{ApiFixture.Kimlik}")).StatusCode);

@@ -7,16 +7,16 @@ namespace DorraTor.Tests
         readonly ApiFixture _f;
         public SiparisTests(ApiFixture f) { _f = f; }
 
-        static Dictionary<string, object?> Satir(string seri, string stok, double miktar, double fiyat, double kdvOrani)
+        static Dictionary<string, object?> Satir(string seri, string stok, double miktar, double fiyat, double kdvOrani, double iskonto1 = 0)
         {
-            double toplam = miktar * fiyat;
+            double toplam = miktar * fiyat, iskontoTutari = toplam * iskonto1 / 100;
             return new()
             {
                 ["KullaniciAdi"] = "T01", ["LisansNumarasi"] = "LIS-T01", ["SirketAdi"] = "TEST",
                 ["EvrakSeri"] = seri, ["EvrakSira"] = 1, ["AlisSatisTipi"] = "SATIS", ["GirisCikisTipi"] = "CIKIS", ["EvrakTipi"] = "SIPARIS", ["NormalIade"] = "NORMAL",
                 ["EvrakTarihi"] = new DateTime(2026, 3, 10, 9, 0, 0), ["Teslimtarihi"] = new DateTime(2026, 3, 12), ["OdemeTarihi"] = new DateTime(2026, 4, 10),
                 ["MusteriKodu"] = "M1", ["StokKodu"] = stok, ["BirimKodu"] = "ADET", ["Miktar"] = miktar, ["Fiyat"] = fiyat, ["SatirToplami"] = toplam,
-                ["SatirKdvOrani"] = kdvOrani, ["SatirKdvToplami"] = toplam * kdvOrani / 100, ["DovizTipi"] = "TL", ["DovizKuru"] = 1, ["DepoKodu"] = 1,
+                ["SatirKdvOrani"] = kdvOrani, ["SatirKdvToplami"] = (toplam - iskontoTutari) * kdvOrani / 100, ["Iskonto1"] = iskonto1, ["SatirIskontoToplami1"] = iskontoTutari, ["DovizTipi"] = "TL", ["DovizKuru"] = 1, ["DepoKodu"] = 1,
                 ["FisNo"] = seri + "1", ["Aciklama"] = "", ["OdemeTipi"] = "NAKIT", ["OzelKod"] = "",
             };
         }
@@ -31,6 +31,7 @@ namespace DorraTor.Tests
         {
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S1", 10, 5, 20));
             Assert.Equal(60, GenelToplam("SK"));
+            Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SK' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 10"));
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S2", 4, 10, 10));
             Assert.Equal(104, GenelToplam("SK"));
             Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
@@ -70,10 +71,11 @@ namespace DorraTor.Tests
         public async Task Silme_SatirSilinceBaslikIzler_SonSatirlaBaslikSilinir_EvrakSil()
         {
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S1", 10, 5, 20));
-            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S2", 2, 10, 20));
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S2", 2, 10, 20, iskonto1: 10));
             var ilk = Convert.ToInt32(_f.Sql("SELECT MIN(ID) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={ilk}&{ApiFixture.Kimlik}")).StatusCode);
-            Assert.Equal(24, GenelToplam("SX"));
+            Assert.Equal(21.6, GenelToplam("SX"), 6);
+            Assert.Equal(3.6, Convert.ToDouble(_f.Sql("SELECT KDV4TOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SX'")), 6);
             var son = Convert.ToInt32(_f.Sql("SELECT ID FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={son}&{ApiFixture.Kimlik}")).StatusCode);
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SX'"));
