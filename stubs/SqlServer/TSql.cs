@@ -500,6 +500,19 @@ namespace SqlServerStandIn
             return _tablolar[ad] = cols;
         }
 
+        /// <summary>SQL Server keeps a datetime, not the text it came as: after each write, the table's datetime columns hold TSql.TarihBicimi ('%Y-%m-%d %H:%M:%f' in SQLite).</summary>
+        void TarihSutunlari(string tablo)
+        {
+            var sutunlar = Tablo(tablo)!.Where(s => s.Value == SqlTip.DateTime).Select(s => $"{s.Key} = IFNULL(strftime('%Y-%m-%d %H:%M:%f', {s.Key}), {s.Key})").ToList();
+            if (sutunlar.Count == 0) return;
+            foreach (var olay in new[] { "INSERT", "UPDATE" })
+            {
+                using var cmd = _conn.CreateCommand();
+                cmd.CommandText = $"CREATE TRIGGER {tablo}_TARIH_{olay} AFTER {olay} ON {tablo} BEGIN UPDATE {tablo} SET {string.Join(", ", sutunlar)} WHERE rowid = NEW.rowid; END";
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         /// <summary>Runs a T-SQL batch with its parameters (names with '@', any case) and gives back each statement's result.</summary>
         public List<Sonuc> Calistir(string sql, Dictionary<string, object?> parametreler)
         {
@@ -584,7 +597,7 @@ namespace SqlServerStandIn
                 using var r = cmd.ExecuteReader();
                 if (r.FieldCount == 0)
                 {
-                    if (tsql[0].Is("CREATE")) _tablolar.Clear();
+                    if (tsql[0].Is("CREATE")) { _tablolar.Clear(); if (tsql[1].Is("TABLE")) TarihSutunlari(tsql[2].Text); }
                     return new Sonuc { Sayi = Math.Max(r.RecordsAffected, 0), Komut = komut };
                 }
                 var kume = new SonucKumesi();

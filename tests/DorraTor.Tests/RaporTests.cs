@@ -53,7 +53,7 @@ namespace DorraTor.Tests
                 Assert.Equal(1, gunluk.GetProperty("rotaSayisi").GetInt32());
                 Assert.Equal(g + 1, gunluk.GetProperty("ziyaretSayisi").GetInt32());
             }
-            var aralik = await _f.Get($"/api/Rapor/GetRotaZiyaretByTarihAraligi?{t03}&{Mart}");
+            var aralik = await _f.Get($"/api/Rapor/GetRotaZiyaretByTarihAraligi?{t03}&baslangicTarihi=2026-03-10&bitisTarihi=2026-03-31");
             Assert.Equal(1, aralik.GetProperty("rotaSayisi").GetInt32());
             var hafta = await _f.Get($"/api/Rapor/GetRotaZiyaretByTarihAraligi?{t03}&baslangicTarihi={haftaBasi:yyyy-MM-dd}&bitisTarihi={haftaBasi.AddDays(7):yyyy-MM-dd}");
             Assert.Equal(8, hafta.GetProperty("ziyaretSayisi").GetInt32());
