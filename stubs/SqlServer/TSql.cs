@@ -503,12 +503,14 @@ namespace SqlServerStandIn
         /// <summary>SQL Server keeps a datetime, not the text it came as: after each write, the table's datetime columns hold TSql.TarihBicimi ('%Y-%m-%d %H:%M:%f' in SQLite).</summary>
         void TarihSutunlari(string tablo)
         {
-            var sutunlar = Tablo(tablo)!.Where(s => s.Value == SqlTip.DateTime).Select(s => $"{s.Key} = IFNULL(strftime('%Y-%m-%d %H:%M:%f', {s.Key}), {s.Key})").ToList();
+            var sutunlar = Tablo(tablo)!.Where(s => s.Value == SqlTip.DateTime).Select(s => s.Key).ToList();
             if (sutunlar.Count == 0) return;
-            foreach (var olay in new[] { "INSERT", "UPDATE" })
+            string atamalar = string.Join(", ", sutunlar.Select(s => $"{s} = IFNULL(strftime('%Y-%m-%d %H:%M:%f', {s}), {s})"));
+            // an UPDATE trigger only where the statement sets a datetime column, so totals recalculations do not fire it
+            foreach (var (ad, olay) in new[] { ("INSERT", "INSERT"), ("UPDATE", "UPDATE OF " + string.Join(", ", sutunlar)) })
             {
                 using var cmd = _conn.CreateCommand();
-                cmd.CommandText = $"CREATE TRIGGER {tablo}_TARIH_{olay} AFTER {olay} ON {tablo} BEGIN UPDATE {tablo} SET {string.Join(", ", sutunlar)} WHERE rowid = NEW.rowid; END";
+                cmd.CommandText = $"CREATE TRIGGER {tablo}_TARIH_{ad} AFTER {olay} ON {tablo} BEGIN UPDATE {tablo} SET {atamalar} WHERE rowid = NEW.rowid; END";
                 cmd.ExecuteNonQuery();
             }
         }

@@ -24,16 +24,16 @@ namespace DorraTor.Tests
         static string Evrak(string seri, string sira = "1", string tipi = "SIPARIS") =>
             $"{ApiFixture.Kimlik}&evrakSeri={seri}&evrakSira={sira}&musteriKodu=M1&alisSatisTipi=SATIS&evrakTipi={tipi}&normalIade=NORMAL";
 
-        double GenelToplam(string seri) => Convert.ToDouble(_f.Sql($"SELECT GENELTOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = '{seri}'"));
+        double Toplam(string seri, string sutun = "GENELTOPLAM") => Convert.ToDouble(_f.Sql($"SELECT {sutun} FROM SIPARISMASTER2 WHERE EVRAKSERI = '{seri}'"));
 
         [Fact]
         public async Task EvrakKaydetVeGuncelle_BaslikSatirlariIzler_ZiyaretYazilir()
         {
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S1", 10, 5, 20));
-            Assert.Equal(60, GenelToplam("SK"));
+            Assert.Equal(60, Toplam("SK"));
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SK' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 10"));
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S2", 4, 10, 10));
-            Assert.Equal(104, GenelToplam("SK"));
+            Assert.Equal(104, Toplam("SK"));
             Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM ZIYARET WHERE EVRAKSERI = 'SK' AND ACIKLAMA = 'Siparis Başladı'"));
 
@@ -42,7 +42,7 @@ namespace DorraTor.Tests
             await _f.Post("/api/Siparis/EvrakGuncelle", degisen);
             Assert.Equal(8, Convert.ToDouble(_f.Sql("SELECT MIKTAR FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK' AND STOKKODU = 'S2'")));
             Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
-            Assert.Equal(148, GenelToplam("SK"));
+            Assert.Equal(148, Toplam("SK"));
         }
 
         [Fact]
@@ -74,8 +74,8 @@ namespace DorraTor.Tests
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SX", "S2", 2, 10, 20, iskonto1: 10));
             var ilk = Convert.ToInt32(_f.Sql("SELECT MIN(ID) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={ilk}&{ApiFixture.Kimlik}")).StatusCode);
-            Assert.Equal(21.6, GenelToplam("SX"), 6);
-            Assert.Equal(3.6, Convert.ToDouble(_f.Sql("SELECT KDV4TOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SX'")), 6);
+            Assert.Equal(21.6, Toplam("SX"), 6);
+            Assert.Equal(3.6, Toplam("SX", "KDV4TOPLAM"), 6);
             var son = Convert.ToInt32(_f.Sql("SELECT ID FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SX'"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Siparis/DeleteEvrakDetay?id={son}&{ApiFixture.Kimlik}")).StatusCode);
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SX'"));
