@@ -457,10 +457,12 @@ namespace SqlServerStandIn
         }
     }
 
-    /// <summary>One database: a SQLite file opened for a session, with the T-SQL functions this code calls.</summary>
+    /// <summary>One database: a SQLite file, opened once for all its sessions, with the T-SQL functions this code calls.</summary>
     public sealed class Veritabani : IDisposable
     {
         readonly SqliteConnection _conn;
+        /// <summary>Held by the session whose transaction is open; another session's transaction waits for it.</summary>
+        public readonly SemaphoreSlim Islem = new(1, 1);
         readonly Dictionary<string, Dictionary<string, SqlTip>> _tablolar = new(StringComparer.OrdinalIgnoreCase);
 
         public Veritabani(string dosya)

@@ -1,5 +1,8 @@
 // Stand-in for Microsoft SQL Server: a TDS 7.4 server on a loopback port, enough of the protocol for
-// System.Data.SqlClient (PRELOGIN without encryption, LOGIN7, SQL batches, RPC), over SQLite files.
+// System.Data.SqlClient (PRELOGIN without encryption, LOGIN7, SQL batches, RPC, transaction manager requests), over SQLite files.
+// The sessions of a database share its one SQLite connection, and SQLite has one writer: a transaction (begin, commit,
+// rollback) is one SQLite transaction, a second session's transaction waits for it to end, and a session without
+// a transaction that writes meanwhile writes inside it.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
@@ -12,6 +15,8 @@ namespace SqlServerStandIn
     {
         readonly string _veriKlasoru;
         readonly object _kilit = new();
+        readonly Dictionary<string, Veritabani> _acik = new();
+        long _sonIslem;
         TcpListener? _dinleyici;
 
         public TdsServer(string veriKlasoru)
@@ -51,7 +56,11 @@ namespace SqlServerStandIn
             });
         }
 
-        public void Dispose() => _dinleyici?.Stop();
+        public void Dispose()
+        {
+            _dinleyici?.Stop();
+            lock (_kilit) foreach (var db in _acik.Values) db.Dispose();
+        }
 
         // ---- packets ----
 
@@ -111,6 +120,7 @@ namespace SqlServerStandIn
             using var _ = istemci;
             var s = istemci.GetStream();
             Veritabani? db = null;
+            long islem = 0; // this session's transaction descriptor, 0 outside a transaction
             int paketBoyu = 4096;
             try
             {
@@ -137,7 +147,7 @@ namespace SqlServerStandIn
                                 await MesajYaz(s, 0x04, w.Bayt(), paketBoyu);
                                 return;
                             }
-                            db = new Veritabani(dosya);
+                            lock (_kilit) db = _acik.TryGetValue(dosya, out var acik) ? acik : _acik[dosya] = new Veritabani(dosya);
                             w.OrtamDegisikligi(1, ad, "master");
                             w.Harmanlama();
                             w.OrtamDegisikligi(4, istenen.ToString(CultureInfo.InvariantCulture), paketBoyu.ToString(CultureInfo.InvariantCulture));
@@ -155,6 +165,24 @@ namespace SqlServerStandIn
                                 else Rpc(w, db!, veri);
                             }
                             break;
+                        case 0x0E: // transaction manager request: TM_BEGIN_XACT 5, TM_COMMIT_XACT 7, TM_ROLLBACK_XACT 8
+                            if ((durum & 0x08) != 0) w.SifirlamaOnayi();
+                            int istek = BinaryPrimitives.ReadUInt16LittleEndian(veri.AsSpan(BaslikAtla(veri)));
+                            if (istek == 5 && islem == 0)
+                            {
+                                await db!.Islem.WaitAsync();
+                                lock (_kilit) { db.Calistir("BEGIN", new()); islem = ++_sonIslem; }
+                                w.IslemDegisikligi(8, islem, 0);
+                            }
+                            else if ((istek == 7 || istek == 8) && islem != 0)
+                            {
+                                lock (_kilit) IslemiBitir(db!, istek == 7);
+                                w.IslemDegisikligi(istek == 7 ? (byte)9 : (byte)10, 0, islem);
+                                islem = 0;
+                            }
+                            else w.Hata(3903, "The stand-in runs TM_BEGIN_XACT outside a transaction and TM_COMMIT_XACT or TM_ROLLBACK_XACT inside one, nothing else.", 16);
+                            w.Done(0xFD, 0, 0, 0);
+                            break;
                         default:
                             return;
                     }
@@ -163,7 +191,17 @@ namespace SqlServerStandIn
             }
             catch (IOException) { }
             catch (SocketException) { }
-            finally { db?.Dispose(); }
+            finally
+            {
+                // SQL Server rolls back the transaction of a session that ends
+                if (islem != 0) lock (_kilit) IslemiBitir(db!, false);
+            }
+        }
+
+        static void IslemiBitir(Veritabani db, bool onayla)
+        {
+            try { db.Calistir(onayla ? "COMMIT" : "ROLLBACK", new()); }
+            finally { db.Islem.Release(); }
         }
 
         static byte[] OnGirisCevabi()
@@ -207,14 +245,16 @@ namespace SqlServerStandIn
             string ad = adUzunlugu == 0xFFFF ? (r.UShort() == 10 ? "sp_executesql" : "?") : r.Metin(adUzunlugu);
             r.UShort(); // option flags
             var parametreler = new List<(string ad, object? deger)>();
+            string? eksik = null;
             while (r.Kalan > 0 && r.Bak() != 0xFF && r.Bak() != 0x80)
             {
                 string pAd = r.Metin(r.Byte());
-                r.Byte(); // status flags
+                if ((r.Byte() & 0x02) != 0) eksik ??= pAd; // fDefaultValue: SqlClient sends a parameter whose Value is null without a value
                 parametreler.Add((pAd, r.Deger()));
             }
             Sonuclar(w, () =>
             {
+                if (eksik != null) throw new TSqlHatasi(8178, $"The parameterized query expects the parameter '{eksik}', which was not supplied.");
                 if (ad.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                     return db.Calistir((string)parametreler[0].deger!, parametreler.Skip(2).ToDictionary(p => p.ad, p => p.deger, StringComparer.OrdinalIgnoreCase));
                 string govde = db.Prosedur(ad) ?? throw new TSqlHatasi(2812, $"Could not find stored procedure '{ad}'.");
@@ -322,6 +362,13 @@ namespace SqlServerStandIn
             public void Done(byte token, ushort durum, byte komut, long sayi) { B(token); U16(durum); U16(komut); I64(sayi); }
             public void DonusDurumu(int v) { B(0x79); I32(v); }
             public void OrtamDegisikligi(byte tip, string yeni, string eski) => Uzunluklu(0xE3, y => { y.B(tip); y.BMetin(yeni); y.BMetin(eski); });
+            // ENVCHANGE 8 (begin: new value the descriptor), 9 (commit) and 10 (rollback: old value the descriptor)
+            public void IslemDegisikligi(byte tip, long yeni, long eski) => Uzunluklu(0xE3, y =>
+            {
+                y.B(tip);
+                if (yeni != 0) { y.B(8); y.I64(yeni); } else y.B(0);
+                if (eski != 0) { y.B(8); y.I64(eski); } else y.B(0);
+            });
             public void SifirlamaOnayi() => Uzunluklu(0xE3, y => { y.B(18); y.B(0); y.B(0); });
             public void Harmanlama() => Uzunluklu(0xE3, y => { y.B(7); y.B(5); y._m.Write(Harman); y.B(0); });
             public void GirisOnayi() => Uzunluklu(0xAD, y => { y.B(1); y._m.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 }); y.BMetin("DorraTor SQL Server stand-in"); y._m.Write(new byte[] { 16, 0, 0, 0 }); });
