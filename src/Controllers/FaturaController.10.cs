@@ -1,4 +1,5 @@
 using DorraTor.Models;
+using DorraTor.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Data.SqlClient;
@@ -37,7 +38,7 @@ namespace DorraTor.Controllers
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
 
-                var connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                var connectionString = GetSirketConnectionString(sirketAdi);
                 using (SqlConnection connection = new(connectionString))
                 {
                     await connection.OpenAsync();
@@ -46,15 +47,15 @@ namespace DorraTor.Controllers
              WHERE D.STOKKODU=S.STOKKODU AND EVRAKSERI = @evrakSeri 
              AND EVRAKSIRA = @evrakSira  and MUSTERIKODU=@MusteriKodu and TIPI=@AlisSatisTipi  AND EVRAKTIPI=@EvrakTipi and NORMALIADE=@NormalIade";
 
-                    SqlCommand command = new SqlCommand(query, connection);
+                    using SqlCommand command = new SqlCommand(query, connection);
                     command.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    command.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    command.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     command.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     command.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     command.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
                     command.Parameters.AddWithValue("@NormalIade", normalIade);
 
-                    SqlDataReader reader = await command.ExecuteReaderAsync();
+                    using SqlDataReader reader = await command.ExecuteReaderAsync();
 
                     if (!reader.HasRows)
                     {
@@ -220,12 +221,13 @@ namespace DorraTor.Controllers
                 {
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
-                var connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                var connectionString = GetSirketConnectionString(sirketAdi);
 
                 // İlk olarak, silinecek detay satırını alalım
                 string getIrsaliyeDetayQuery = "SELECT * FROM STOKHAR2 WHERE ID = @ID";
                 FaturaDetayModel faturaDetay = null;
 
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (SqlConnection connection = new(connectionString))
                 {
                     await connection.OpenAsync();
@@ -242,9 +244,9 @@ namespace DorraTor.Controllers
                                 {
                                     EvrakSeri = reader["EVRAKSERI"].ToString(),
                                     EvrakSira = reader["EVRAKSIRA"] as long?,
-                                    AraToplam = reader["ARATOPLAM"] as float? != null ? (double?)(float)reader["ARATOPLAM"] : null,
-                                    KdvToplami = reader["KDVTOPLAMI"] as float? != null ? (double?)(float)reader["KDVTOPLAMI"] : null,
-                                    GenelToplam = reader["GENELTOPLAM"] as float? != null ? (double?)(float)reader["GENELTOPLAM"] : null,
+                                    AraToplam = reader["ARATOPLAM"] as double?,
+                                    KdvToplami = reader["KDVTOPLAMI"] as double?,
+                                    GenelToplam = reader["GENELTOPLAM"] as double?,
                                     MusteriKodu = reader["MUSTERIKODU"].ToString(),
                                     Tipi = reader["TIPI"].ToString(),
                                     EvrakTipi = reader["EVRAKTIPI"].ToString(),
@@ -326,6 +328,7 @@ namespace DorraTor.Controllers
                             await deleteCariHareketlerCmd.ExecuteNonQueryAsync();
                         }
                     }
+                    islem.Complete();
                     return Ok("Irsaliye Detay ve Master güncellemeleri başarıyla tamamlandı.");
                 }
             }

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
+using DorraTor.Helpers;
 
 namespace DorraTor.Controllers
 {
@@ -30,9 +31,7 @@ namespace DorraTor.Controllers
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
 
-                string originalConnectionString = _configuration.GetConnectionString("MOBILTEG");
-
-                string connectionString = originalConnectionString.Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
 
                 string deleteIrsaliyeDetayQuery = @"DELETE FROM STOKHAR2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi AND NORMALIADE = @NormalIade";
                 string deleteIrsaliyeMasterQuery = @"DELETE FROM IRSALIYEMASTER2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi AND NORMALIADE = @NormalIade";
@@ -41,6 +40,7 @@ namespace DorraTor.Controllers
                 string deleteIrsaliyeAciklamaQuery = @"DELETE FROM FATURAACIKLAMALARI WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi";
 
 
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (var connection = new SqlConnection(connectionString))
                 {
                     await connection.OpenAsync();
@@ -96,6 +96,7 @@ namespace DorraTor.Controllers
 
                         await deleteCmd.ExecuteNonQueryAsync();
                     }
+                    islem.Complete();
                 }
 
                 return Ok("Irsaliye başarıyla silindi.");
@@ -111,8 +112,7 @@ namespace DorraTor.Controllers
             string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1"; // Kullanıcı doğrulama sorgusu
 
             // Bağlantı cümlesini dinamik olarak oluştur
-            string originalConnectionString = _configuration.GetConnectionString("MOBILTEG");
-            string connectionString = originalConnectionString.Replace("MOBILTEG", sirketAdi);
+            string connectionString = GetSirketConnectionString(sirketAdi);
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {

@@ -108,7 +108,7 @@ ORDER BY TARIH DESC";
                 result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
-                    dovizKuru = Convert.ToSingle(result);
+                    dovizKuru = Convert.ToDouble(result);
                 }
 
             }
@@ -175,7 +175,7 @@ ORDER BY ID DESC";
             int keyFieldValue = 0;
 
             string query = @"
-SELECT count(*) AS KeyFieldValue
+SELECT ISNULL(MAX(SIRANO), 0) + 1 AS KeyFieldValue
 FROM STOKHAR2
 WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
@@ -290,7 +290,7 @@ WHERE STOKKODU = @StokKodu";
                     double otvTutari = (miktar * v / 100);
                     double otvToplami = (miktar * v);
 
-                    return (otvTutari, otvToplami);
+                    return (v, otvTutari);
                 }
 
             }

@@ -140,7 +140,7 @@ namespace DorraTor.Controllers
 
             // Sipariş için CARIHAREKETLER2'ye kayıt
             string sqlCari = @"INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, TARIH, VADETARIHI, FISNO, EVRAKSERI, EVRAKSIRANO, ACIKLAMA, BORC, ALACAK, PLASIYERKODU, DOVIZTIPI, KASAKODU, EVRAKTIPI, NORMALIADE,KAYITZAMANI, AKTARILDI, TERMINALID, ENLEM, BOYLAM, TEVKIFATORANI, TEVKIFATTUTARI, EPOSTAGONDERILDIMI, TAKIPNO, GOOGLEADRES, XZRAPORU, ALTDOVIZKURU, KISINO, KISISAYISI, BANKA, SUBE, CEKNO, VADE,ACIKLAMA2,BAKIYE,HAREKETTURU,MIKTAR,DOVIZKURU,DOVIZTUTARI,GUNCELLEMEZAMANI,PORTFOYNO,IPTAL,KARSIMUSTERIKODU,OZELKOD,KARSIREF,KESIDEEDEN,KEFIL,KREDIKARTNO,FATURAEVRAKSERI,FATURAEVRAKSIRA,EPOSTAACIKLAMA,GUNCELLEYEN,BELGENOTU,MASTERGUID,DETAYGUID,MASAKODU,KAYITKIMDEN)
-                 VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi,@NormalIade, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, @Vade,'AND',0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',NEWID(),NEWID(),'','MOBILTEG')";
+                 VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi,@NormalIade, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, @Vade,'AND',0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',@MasterGuid,NEWID(),'','MOBILTEG')";
 
             using (var cmd = new SqlCommand(sqlCari, conn))
             {
@@ -170,6 +170,7 @@ namespace DorraTor.Controllers
                 cmd.Parameters.AddWithValue("@KarsiMusteriKodu", request.MusteriKodu);
                 cmd.Parameters.AddWithValue("@Vade", request.OdemeTarihi);
                 cmd.Parameters.AddWithValue("@Guncelleyen", request.KullaniciAdi);
+                cmd.Parameters.AddWithValue("@MasterGuid", request.MasterGuid);
                 await cmd.ExecuteNonQueryAsync();
             }
         }

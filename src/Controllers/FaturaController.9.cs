@@ -19,7 +19,7 @@ namespace DorraTor.Controllers
                 {
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
 
                 using (var connection = new SqlConnection(connectionString))
                 {
@@ -29,15 +29,15 @@ namespace DorraTor.Controllers
                      WHERE EM.MUSTERIKODU=M.MUSTERIKODU AND EM.EVRAKSERI = @evrakSeri 
                      AND EM.EVRAKSIRA = @evrakSira and EM.MUSTERIKODU=@MusteriKodu and EM.TIPI=@AlisSatisTipi  AND EM.EVRAKTIPI=@EvrakTipi and EM.NORMALIADE=@NormalIade";
 
-                    var command = new SqlCommand(query, connection);
+                    using var command = new SqlCommand(query, connection);
                     command.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    command.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    command.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     command.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     command.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     command.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
                     command.Parameters.AddWithValue("@NormalIade", normalIade);
 
-                    var reader = await command.ExecuteReaderAsync();
+                    using var reader = await command.ExecuteReaderAsync();
                     if (!reader.HasRows)
                     {
                         return NotFound("Belirtilen kritere uygun IrsaliyeMaster kaydı bulunamadı.");

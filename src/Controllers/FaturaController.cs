@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using DorraTor.Models;
+using DorraTor.Helpers;
 
 namespace DorraTor.Controllers
 {
@@ -32,7 +33,7 @@ namespace DorraTor.Controllers
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
                 DataTable tableSeri = new DataTable();
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
                 bool evrakVarmi = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
                 string querySeri;
                 if (!evrakVarmi)
@@ -111,7 +112,7 @@ namespace DorraTor.Controllers
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
                 DataTable tableSeri = new DataTable();
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
               
                 string querySeri = @"SELECT EVRAKSERI AS SONUC FROM FISNO WHERE KULLANICIKODU=@KullaniciAdi and EVRAKTIPI='FATURA' AND TIPI='SATIS' AND OZELKOD='R' AND BELGETURU=@BelgeTuru";
 
@@ -149,7 +150,7 @@ namespace DorraTor.Controllers
             try
             {
                 bool result = false;
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
   
                 string querySeri = @"SELECT TOP 1 EVRAKSERI as SONUC 
                              FROM FATURAMASTER2
@@ -181,7 +182,7 @@ namespace DorraTor.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine("EvrakSeriKaydiVarmi Hatası: " + ex.Message);
-                return false;
+                throw;
             }
         }
 
@@ -198,7 +199,7 @@ namespace DorraTor.Controllers
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = GetSirketConnectionString(sirketAdi);
 
                 string querySira = @"SELECT ISNULL(MAX(EVRAKSIRA),0) AS SONUC 
          FROM FATURAMASTER2
@@ -236,7 +237,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = GetSirketConnectionString(sirketAdi);
 
             string queryEvrakKontrol = @"SELECT Count(*) AS SONUC 
          FROM FATURAMASTER2
@@ -278,7 +279,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = GetSirketConnectionString(sirketAdi);
 
             string queryEvrakKontrol = @"SELECT Count(*) AS SONUC 
          FROM FATURAMASTER2
@@ -321,7 +322,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = GetSirketConnectionString(sirketAdi);
 
             string querySira = @"SELECT ISNULL(MAX(EVRAKSIRA),0) AS SONUC 
          FROM FISNO
@@ -359,7 +360,8 @@ namespace DorraTor.Controllers
             }
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", request.SirketAdi);
+                string connectionString = GetSirketConnectionString(request.SirketAdi);
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 { 
                     await conn.OpenAsync();
@@ -427,11 +429,11 @@ namespace DorraTor.Controllers
                     await InsertEvrakDetayAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, OtvTutar, otvOran);
                     int kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     request.KalemAdedi = kalemAdedi;
-                    double evrakKdv1Toplami = request.SatirKdvOrani == 1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == 8 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == 18 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == 20 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani > 20 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     if (isNewDocument)
                     {
@@ -446,6 +448,7 @@ namespace DorraTor.Controllers
                     await UpdateCariHareketAsync(conn, request);
 
                     string KeyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
+                    islem.Complete();
 
                     return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = KeyFieldValue});
                 }
@@ -471,7 +474,8 @@ namespace DorraTor.Controllers
             }
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", request.SirketAdi);
+                string connectionString = GetSirketConnectionString(request.SirketAdi);
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
                     await conn.OpenAsync();
@@ -539,11 +543,11 @@ namespace DorraTor.Controllers
                     await InsertEvrakDetaySiparisSevkAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, OtvTutar, otvOran);
                     int kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     request.KalemAdedi = kalemAdedi;
-                    double evrakKdv1Toplami = request.SatirKdvOrani == 1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == 8 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == 18 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == 20 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani > 20 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     if (isNewDocument)
                     {
@@ -567,6 +571,7 @@ namespace DorraTor.Controllers
                     }
 
                     string KeyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
+                    islem.Complete();
 
                     return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = KeyFieldValue });
                 }

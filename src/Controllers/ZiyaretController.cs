@@ -1,6 +1,7 @@
 using DorraTor.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Data.SqlClient;
+using System.Transactions;
 
 namespace DorraTor.Controllers
 {
@@ -18,13 +19,15 @@ namespace DorraTor.Controllers
         {
             try
             {
+                // the visit is its own write, outside the transaction of the job that records it
+                using var ayri = new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled);
                 bool isAuthenticated = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
                 if (!isAuthenticated)
                 {
                     return Unauthorized("Kullanıcı doğrulaması başarısız.");
                 }
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
                 string insertQuery = @"INSERT INTO ZIYARET (TARIH, MUSTERIKODU, PLASIYERKODU, BASLANGICSAATI, BITISSAATI, KM, TAMAMLANDIMI, YETKILIISMI, ACIKLAMA, AKTARILDI,
                     EVRAKSERI, EVRAKSIRA, TIPI, EVRAKTIPI, TUTAR, ENLEM, BOYLAM, ZIYARETACIKLAMA, KAYITEDEN, KAYITZAMANI, GUNCELLEYEN, GUNCELLEMEZAMANI)
                     VALUES (@Tarih, @MusteriKodu, @PlasiyerKodu, @BaslangicSaati, @BitisSaati, @KM, @TamamlandiMi, @YetkiliIsmi, @Aciklama, @Aktarildi,
@@ -73,7 +76,7 @@ namespace DorraTor.Controllers
         private async Task<bool> AuthenticateUser(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             const string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1";
-            var connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            var connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             using (var conn = new SqlConnection(connectionString))
             {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace DorraTor.Tests
@@ -45,7 +46,10 @@ namespace DorraTor.Tests
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM IRSALIYEMASTER2 WHERE EVRAKSERI = 'FK' AND ISNULL(ZAMAN, 0) = 0"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM FATURAMASTER2 WHERE EVRAKSERI = 'FK' AND ISNULL(ZAMAN, 0) = 0"));
             foreach (var tablo in new[] { "IRSALIYEMASTER2", "FATURAMASTER2" })
+            {
                 Assert.Equal(1, _f.Sql($"SELECT COUNT(*) FROM {tablo} WHERE EVRAKSERI = 'FK' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 10"));
+                Assert.Equal(3.6, Toplam(tablo, "FK", "KDV2TOPLAM"), 6); // the company's second rate is 10
+            }
         }
 
         [Fact]
@@ -56,8 +60,8 @@ namespace DorraTor.Tests
             Assert.Equal(20, Toplam("STOKHAR2", "FD", "ARATOPLAM"));
 
             await _f.Post("/api/Fatura/EvrakKaydet", Satir("FO", "S3", 2, 50, 20));
-            Assert.Equal(20, Toplam("STOKHAR2", "FO", "OTVTOPLAMI"));
-            Assert.Equal(4, Toplam("STOKHAR2", "FO", "OTV"));
+            Assert.Equal(0.2, Toplam("STOKHAR2", "FO", "OTVTOPLAMI"), 6);
+            Assert.Equal(0.04, Toplam("STOKHAR2", "FO", "OTV"), 6);
         }
 
         [Fact]
@@ -152,6 +156,41 @@ namespace DorraTor.Tests
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync("/api/Fatura/DeleteEvrak?" + Evrak("FY"))).StatusCode);
             foreach (var tablo in new[] { "STOKHAR2", "IRSALIYEMASTER2", "FATURAMASTER2", "CARIHAREKETLER2" })
                 Assert.Equal(0, _f.Sql($"SELECT COUNT(*) FROM {tablo} WHERE EVRAKSERI = 'FY'"));
+        }
+
+        [Fact]
+        public async Task AyniSeriliIrsaliyeSatirlari_FaturaBasligininToplamlarinaKatilmaz()
+        {
+            var irsaliye = Satir("FW", "S1", 10, 5, 20);
+            irsaliye["EvrakTipi"] = "IRSALIYE";
+            await _f.Post("/api/Fatura/EvrakKaydet", irsaliye);
+            await _f.Post("/api/Fatura/EvrakKaydet", Satir("FW", "S2", 1, 10, 20));
+            await _f.Post("/api/Fatura/EvrakKaydet", Satir("FW", "S2", 2, 10, 20));
+            string fatura = "FROM FATURAMASTER2 WHERE EVRAKSERI = 'FW' AND EVRAKTIPI = 'FATURA'";
+            Assert.Equal(36, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM " + fatura)));
+            Assert.Equal(2, _f.Sql("SELECT KALEMADEDI " + fatura));
+
+            var ilk = Convert.ToInt32(_f.Sql("SELECT MIN(ID) FROM STOKHAR2 WHERE EVRAKSERI = 'FW' AND EVRAKTIPI = 'FATURA'"));
+            Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Fatura/DeleteEvrakDetay?id={ilk}&{ApiFixture.Kimlik}")).StatusCode);
+            Assert.Equal(24, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM " + fatura)));
+            Assert.Equal(24, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM FROM IRSALIYEMASTER2 WHERE EVRAKSERI = 'FW' AND EVRAKTIPI = 'FATURA'")));
+            Assert.Equal(60, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM FROM IRSALIYEMASTER2 WHERE EVRAKSERI = 'FW' AND EVRAKTIPI = 'IRSALIYE'")));
+        }
+
+        [Fact]
+        public async Task SonrakiAdimHataVerirse_KaydetSatirSilVeEvrakSilGeriAlinir()
+        {
+            using var f = new ApiFixture();
+            await f.Post("/api/Fatura/EvrakKaydet", Satir("FA", "S1", 1, 5, 20));
+            await f.Post("/api/Fatura/EvrakKaydet", Satir("FB", "S1", 1, 5, 20));
+            f.Sql("DROP TABLE CARIHAREKETLER2"); // the last table each of the three jobs writes
+
+            var satir = Convert.ToInt32(f.Sql("SELECT ID FROM STOKHAR2 WHERE EVRAKSERI = 'FA'"));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await f.Istemci.DeleteAsync($"/api/Fatura/DeleteEvrakDetay?id={satir}&{ApiFixture.Kimlik}")).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await f.Istemci.DeleteAsync("/api/Fatura/DeleteEvrak?" + Evrak("FB"))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await f.Istemci.PostAsJsonAsync("/api/Fatura/EvrakKaydet", Satir("FC", "S1", 1, 5, 20))).StatusCode);
+            foreach (var tablo in new[] { "STOKHAR2", "IRSALIYEMASTER2", "FATURAMASTER2" })
+                Assert.Equal(2, f.Sql($"SELECT COUNT(*) FROM {tablo} WHERE EVRAKSERI IN ('FA', 'FB', 'FC')"));
         }
 
         [Theory]
