@@ -20,7 +20,7 @@ namespace DorraTor.Controllers
         private async Task<bool> AuthenticateUser(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             const string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1";
-            var connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            var connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             using (var conn = new SqlConnection(connectionString))
             {
@@ -65,7 +65,7 @@ namespace DorraTor.Controllers
                 }
 
                 DataTable tableSeri = new DataTable();
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
                 bool kayitVarmi = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
                 if (!kayitVarmi)
@@ -139,7 +139,7 @@ namespace DorraTor.Controllers
             {
                 bool result = false;
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
                 string querySeri = @"SELECT TOP 1 EVRAKSERI as SONUC 
                              FROM SAYIM WITH(NOLOCK)
@@ -169,7 +169,7 @@ namespace DorraTor.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine("EvrakSeriKaydiVarmi Hatası: " + ex.Message);
-                return false;
+                throw;
             }
         }
 
@@ -184,7 +184,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             string query = @"SELECT ISNULL(MAX(FISNO),0) AS SONUC 
          FROM SAYIM WITH(NOLOCK) 
@@ -222,7 +222,7 @@ namespace DorraTor.Controllers
             }
 
             // Şirket bilgisine göre bağlantı cümlesi alınır.
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             // SAYIM ve STOK tablolarından ilgili evrak serisi ve sira numarasına göre tüm sayım kayıtlarını çekiyoruz.
             // Burada, sayım kayıtlarındaki STOKKODU ile STOK tablosundaki STOKADI alanı eşleştirilerek STOKADI bilgisi de alınıyor.
@@ -285,7 +285,7 @@ namespace DorraTor.Controllers
             }
 
             // Şirket bilgisine göre bağlantı cümlesi alınır.
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             // Sayım tablosundaki AKTARILDI = 0 şartıyla COUNT hesaplıyoruz.
             string query = "SELECT COUNT(*) AS SONUC FROM SAYIM WITH(NOLOCK) WHERE PLASIYERKODU = @PlasiyerKodu AND EVRAKSERI=@EvrakSeri AND FISNO=@EvrakSira AND AKTARILDI = 0";
@@ -316,7 +316,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             string query = @"SELECT EVRAKSERI,FISNO,TARIH,DEPOKODU,PLASIYERKODU FROM SAYIM WITH(NOLOCK) WHERE PLASIYERKODU = @PlasiyerKodu GROUP BY EVRAKSERI,FISNO,TARIH,DEPOKODU,PLASIYERKODU ORDER BY MAX(ID) DESC";
 
@@ -351,7 +351,7 @@ namespace DorraTor.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             string query = @"SELECT SYM.ID
       ,SYM.STOKKODU
@@ -407,7 +407,7 @@ namespace DorraTor.Controllers
 
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", model.SirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = model.SirketAdi }.ConnectionString;
 
                 int? existingId = null;
                 double? existingMiktar = null;
@@ -419,7 +419,7 @@ namespace DorraTor.Controllers
                     WHERE STOKKODU = @STOKKODU
                     AND EVRAKSERI = @EVRAKSERI
                     AND FISNO = @FISNO
-                    AND ADRESKODU = @ADRESKODU
+                    AND ISNULL(ADRESKODU, '') = ISNULL(@ADRESKODU, '')
                     AND PLASIYERKODU = @PLASIYERKODU";
 
                 using (SqlConnection checkConn = new SqlConnection(connectionString))
@@ -537,7 +537,7 @@ namespace DorraTor.Controllers
 
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
                 string updateQuery = @"
                     UPDATE SAYIM SET
                         STOKKODU = @STOKKODU,
@@ -617,7 +617,7 @@ namespace DorraTor.Controllers
 
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
                 string deleteQuery = "DELETE FROM SAYIM WHERE ID = @Id AND PLASIYERKODU = @PlasiyerKodu";
                 using (var conn = new SqlConnection(connectionString))
                 using (var cmd = new SqlCommand(deleteQuery, conn))
@@ -656,7 +656,7 @@ namespace DorraTor.Controllers
 
             try
             {
-                string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
                 string deleteQuery = "DELETE FROM SAYIM WHERE EVRAKSERI = @EvrakSeri and FISNO=@EvrakSira AND PLASIYERKODU = @PlasiyerKodu";
                 using (var conn = new SqlConnection(connectionString))
                 using (var cmd = new SqlCommand(deleteQuery, conn))

@@ -26,6 +26,9 @@ namespace DorraTor.Tests
             Assert.Equal(su, await Ekle(Sayim("DSA", "1", "S1", 4)));
             Assert.Equal(7, Convert.ToDouble(_f.Sql($"SELECT MIKTAR FROM SAYIM WHERE ID = {su}")));
             Assert.NotEqual(su, await Ekle(Sayim("DSA", "1", "S1", 1, adres: "RAF2")));
+            int adressiz = await Ekle(Sayim("DSA", "1", "S3", 1, adres: ""));
+            Assert.Equal(adressiz, await Ekle(Sayim("DSA", "1", "S3", 2, adres: "")));
+            Assert.Equal(3, Convert.ToDouble(_f.Sql($"SELECT MIKTAR FROM SAYIM WHERE ID = {adressiz}")));
 
             var duzelt = await _f.Istemci.PutAsJsonAsync($"/api/Sayim/UpdateSayimSimple?id={kola}&{ApiFixture.Kimlik}", Sayim("DSA", "1", "S2", 9));
             Assert.Equal(HttpStatusCode.OK, duzelt.StatusCode);
