@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using DorraTor.Models;
+using DorraTor.Helpers;
 using DorraTor.Controllers;
 
 namespace DorraTor.Controllers
@@ -38,8 +39,8 @@ namespace DorraTor.Controllers
                 DataTable tableSeri = new DataTable();
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
                 string querySeri;
                 var yeniEvrakSeri = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
                 if (!yeniEvrakSeri)
@@ -122,8 +123,8 @@ string sirketAdi)
             {
                 bool evrakVarMi = false;
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
                 string querySeri = @"SELECT TOP 1 EVRAKSERI as SONUC 
                              FROM SIPARISMASTER2
                              WHERE PLASIYERKODU = @KullaniciAdi AND EVRAKTIPI = 'SIPARIS'
@@ -170,8 +171,8 @@ string sirketAdi)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                               .Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                               { InitialCatalog = sirketAdi }.ConnectionString;
 
             string query = @"SELECT ISNULL(MAX(EVRAKSIRA),0) AS SONUC 
          FROM SIPARISMASTER2
@@ -213,8 +214,9 @@ string sirketAdi)
 
             try
             {
-                using (SqlConnection conn = new SqlConnection(_configuration.GetConnectionString("MOBILTEG")
-    .Replace("MOBILTEG", request.SirketAdi)))
+                using (var islem = VeritabaniIslemi.Baslat())
+                using (SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+    { InitialCatalog = request.SirketAdi }.ConnectionString))
                 {
                     await conn.OpenAsync();
 
@@ -285,11 +287,11 @@ string sirketAdi)
                     request.KalemAdedi = kalemAdedi;
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    evrakKdv1Toplami = request.SatirKdvOrani == 1 ? lineKdvTutari : 0;
-                    evrakKdv2Toplami = request.SatirKdvOrani == 8 ? lineKdvTutari : 0;
-                    evrakKdv3Toplami = request.SatirKdvOrani == 18 ? lineKdvTutari : 0;
-                    evrakKdv4Toplami = request.SatirKdvOrani == 20 ? lineKdvTutari : 0;
-                    evrakKdv5Toplami = request.SatirKdvOrani > 20 ? lineKdvTutari : 0;
+                    evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     
                     if (isNewDocument)
@@ -302,6 +304,7 @@ string sirketAdi)
 
                     var keyFieldValue =await GetKeyFieldValue(conn,request.EvrakSeri, request.EvrakSira);
 
+                    islem.Complete();
                     return Ok(new { Message = "Siparis başarıyla kaydedildi.", KeyFieldValue = keyFieldValue });
 
                 }
@@ -327,8 +330,9 @@ string sirketAdi)
 
             try
             {
-                using (SqlConnection conn = new SqlConnection(_configuration.GetConnectionString("MOBILTEG")
-    .Replace("MOBILTEG", request.SirketAdi)))
+                using (var islem = VeritabaniIslemi.Baslat())
+                using (SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+    { InitialCatalog = request.SirketAdi }.ConnectionString))
                 {
                     await conn.OpenAsync();
 
@@ -397,11 +401,11 @@ string sirketAdi)
                     request.KalemAdedi = kalemAdedi;
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    evrakKdv1Toplami = request.SatirKdvOrani == 1 ? lineKdvTutari : 0;
-                    evrakKdv2Toplami = request.SatirKdvOrani == 8 ? lineKdvTutari : 0;
-                    evrakKdv3Toplami = request.SatirKdvOrani == 18 ? lineKdvTutari : 0;
-                    evrakKdv4Toplami = request.SatirKdvOrani == 20 ? lineKdvTutari : 0;
-                    evrakKdv5Toplami = request.SatirKdvOrani > 20 ? lineKdvTutari : 0;
+                    evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     
 
@@ -415,6 +419,7 @@ string sirketAdi)
 
                     var keyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
 
+                    islem.Complete();
                     return Ok(new { Message = "Siparis başarıyla kaydedildi.", KeyFieldValue = keyFieldValue });
 
                 }
@@ -447,7 +452,7 @@ string sirketAdi)
 
                 if (result != null)
                 {
-                    dovizKuru = Convert.ToSingle(result);
+                    dovizKuru = Convert.ToDouble(result);
                 }
             }
 
@@ -512,7 +517,7 @@ string sirketAdi)
             int keyFieldValue = 0;
 
             string dovizKuruSorgusu = @"
-        SELECT count(*) AS KeyFieldValue
+        SELECT ISNULL(MAX(SIRANO), 0) + 1 AS KeyFieldValue
         FROM SIPARISDETAY2
         WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
@@ -621,7 +626,7 @@ string sirketAdi)
                 {
                     double otvTutari = miktar * otvVergi / 100;
                     double tikOtvToplami = miktar * otvVergi;
-                    return (otvTutari, tikOtvToplami);
+                    return (otvVergi, otvTutari);
                 }
             }
 
@@ -1109,10 +1114,10 @@ VALUES
             DOVIZLIFIYAT = @Fiyat,
             KOSULKODU = @KosulKodu,
             KAMPANYAKODU = @KosulKodu,
-            TAKIPNO = @DetayGuid,
+            TAKIPNO = ISNULL(TAKIPNO, @DetayGuid),
             GUNCELLEYEN = 'API_UPDATE', -- Sabit bir değer atandı, parametre kaldırıldı.
             MASTERGUID = @MasterGuid,
-            DETAYGUID = @DetayGuid
+            DETAYGUID = ISNULL(DETAYGUID, @DetayGuid)
             -- DÜZELTME: Bu alanlar request nesnesinde bulunmadığı için güncellenmiyor.
             -- IPTAL = @Iptal,
             -- ACIK = @Acik,
@@ -1221,17 +1226,17 @@ INNER JOIN (
         SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS URUNISKONTOSUTOPLAMI,
         SUM(D.ISKONTOMTUTAR) AS MUSTERIISKONTOTOPLAMI,
         SUM(D.DOVIZTUTARI) AS DOVIZTUTARI,
-        SUM(CASE WHEN D.KDVORANI = 1 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 8 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 18 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 20 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,
-        SUM(CASE WHEN D.KDVORANI > 20 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV1 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV2 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV3 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV4 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV5 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,
         SUM(D.ARATOPLAM) AS SHAARATOPLAM,
 		SUM(D.KDVTOPLAMI) AS SHAKDVTOPLAM,
         SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS SHAGENELTOPLAM,
         SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS EVRAKISKONTOTOPLAMI,
         COUNT(D.ID) AS KALEMADEDI
-    FROM SIPARISDETAY2 D
+    FROM SIPARISDETAY2 D WHERE D.EVRAKTIPI = @EvrakTipi
     GROUP BY D.EVRAKSERI, D.EVRAKSIRA, D.TIPI, D.MUSTERIKODU, D.NORMALIADE
 ) AS DSUM ON 
     TM.EVRAKSERI = DSUM.EVRAKSERI AND 
@@ -1294,17 +1299,17 @@ INNER JOIN (
         SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS URUNISKONTOSUTOPLAMI,
         SUM(D.ISKONTOMTUTAR) AS MUSTERIISKONTOTOPLAMI,
         SUM(D.DOVIZTUTARI) AS DOVIZTUTARI,
-        SUM(CASE WHEN D.KDVORANI = 1 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 8 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 18 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,
-        SUM(CASE WHEN D.KDVORANI = 20 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,
-        SUM(CASE WHEN D.KDVORANI > 20 THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV1 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV1TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV2 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV2TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV3 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV3TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV4 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV4TOPLAM,
+        SUM(CASE WHEN D.KDVORANI = (SELECT KDV5 FROM KDVORANLARI) THEN D.KDVTOPLAMI ELSE 0 END) AS KDV5TOPLAM,
         SUM(D.ARATOPLAM) AS SHAARATOPLAM,
 		SUM(D.KDVTOPLAMI) AS SHAKDVTOPLAM,
         SUM(D.ARATOPLAM + D.KDVTOPLAMI - D.ISKONTO1TUTAR - D.ISKONTO2TUTAR - D.ISKONTO3TUTAR - D.ISKONTO4TUTAR - D.ISKONTOMTUTAR) AS SHAGENELTOPLAM,
         SUM(D.ISKONTO1TUTAR + D.ISKONTO2TUTAR + D.ISKONTO3TUTAR + D.ISKONTO4TUTAR + D.ISKONTOMTUTAR) AS EVRAKISKONTOTOPLAMI,
         COUNT(D.ID) AS KALEMADEDI
-    FROM SIPARISDETAY2 D
+    FROM SIPARISDETAY2 D WHERE D.EVRAKTIPI = @EvrakTipi
     GROUP BY D.EVRAKSERI, D.EVRAKSIRA, D.TIPI, D.MUSTERIKODU, D.NORMALIADE
 ) AS DSUM ON 
     TM.EVRAKSERI = DSUM.EVRAKSERI AND 
@@ -1347,8 +1352,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
             }
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                               .Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                               { InitialCatalog = sirketAdi }.ConnectionString;
 
 
             string updateQuery = @"UPDATE SIPARISMASTER2 
@@ -1427,8 +1432,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
 
             try
             {
-                using (SqlConnection conn = new SqlConnection(_configuration.GetConnectionString("MOBILTEG")
-    .Replace("MOBILTEG", sirketAdi)))
+                using (SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+    { InitialCatalog = sirketAdi }.ConnectionString))
                 {
                     await conn.OpenAsync();
                     using (SqlCommand cmd = new SqlCommand("sp_mbt_SaveProformaAndroid", conn)) //Proforma için ortak SP
@@ -1505,8 +1510,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
 
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
@@ -1521,7 +1526,7 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
                     SqlCommand commandMaster = new SqlCommand(queryMaster, connection);
 
                     commandMaster.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    commandMaster.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    commandMaster.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     commandMaster.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     commandMaster.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     commandMaster.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
@@ -1667,8 +1672,8 @@ string normalIade)
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
 
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
@@ -1679,7 +1684,7 @@ string normalIade)
              AND EVRAKSIRA = @evrakSira  and MUSTERIKODU=@MusteriKodu and TIPI=@AlisSatisTipi  AND EVRAKTIPI=@EvrakTipi and NORMALIADE=@NormalIade";
                     SqlCommand commandDetay = new SqlCommand(queryDetay, connection);
                     commandDetay.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    commandDetay.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    commandDetay.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     commandDetay.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     commandDetay.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     commandDetay.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
@@ -1852,8 +1857,8 @@ string normalIade)
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
 
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
@@ -1864,7 +1869,7 @@ string normalIade)
              AND EVRAKSIRA = @evrakSira  and MUSTERIKODU=@MusteriKodu and TIPI=@AlisSatisTipi  AND EVRAKTIPI=@EvrakTipi and NORMALIADE=@NormalIade";
                     SqlCommand commandDetay = new SqlCommand(queryDetay, connection);
                     commandDetay.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    commandDetay.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    commandDetay.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     commandDetay.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     commandDetay.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     commandDetay.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
@@ -2038,8 +2043,8 @@ string normalIade)
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
 
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
@@ -2050,7 +2055,7 @@ string normalIade)
              AND EVRAKSIRA = @evrakSira  and MUSTERIKODU=@MusteriKodu and TIPI=@AlisSatisTipi  AND EVRAKTIPI=@EvrakTipi and NORMALIADE=@NormalIade";
                     SqlCommand commandDetay = new SqlCommand(queryDetay, connection);
                     commandDetay.Parameters.AddWithValue("@evrakSeri", evrakSeri);
-                    commandDetay.Parameters.AddWithValue("@evrakSira", evrakSira);
+                    commandDetay.Parameters.AddWithValue("@evrakSira", (object?)evrakSira ?? DBNull.Value);
                     commandDetay.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                     commandDetay.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                     commandDetay.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
@@ -2219,10 +2224,11 @@ string normalIade)
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
                 string getTeklifDetayQuery = "SELECT * FROM SIPARISDETAY2 WHERE ID = @ID";
                 SiparisDetayModel teklifDetay = null;
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (var connection = new SqlConnection(connectionString))
                 {
                     await connection.OpenAsync();
@@ -2239,9 +2245,9 @@ string normalIade)
                                 {
                                     EvrakSeri = reader["EVRAKSERI"].ToString(),
                                     EvrakSira = reader["EVRAKSIRA"] as long?,
-                                    AraToplam = reader["ARATOPLAM"] as float?,
-                                    KdvToplami = reader["KDVTOPLAMI"] as float?,
-                                    GenelToplam = reader["GENELTOPLAM"] as float?,
+                                    AraToplam = reader["ARATOPLAM"] as double?,
+                                    KdvToplami = reader["KDVTOPLAMI"] as double?,
+                                    GenelToplam = reader["GENELTOPLAM"] as double?,
                                     MusteriKodu = reader["MUSTERIKODU"].ToString(),
                                     Tipi = reader["TIPI"].ToString(),
                                     EvrakTipi = reader["EVRAKTIPI"].ToString()
@@ -2289,6 +2295,7 @@ string normalIade)
                             await cmdDeleteMaster.ExecuteNonQueryAsync();
                         }
                     }
+                    islem.Complete();
                 }
                 return Ok("Siparis Detay ve Master güncellemeleri başarıyla tamamlandı.");
 
@@ -2322,12 +2329,13 @@ string normalIade)
                 }
 
 
-                string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+                string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
                 string deleteSiparisDetayQuery = @"DELETE FROM SIPARISDETAY2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi AND NORMALIADE = @NormalIade";
                 string deleteSiparisMasterQuery = @"DELETE FROM SIPARISMASTER2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi AND EVRAKTIPI = @EvrakTipi AND NORMALIADE = @NormalIade";
                 string deleteSiparisAciklamaQuery = @"DELETE FROM SIPARISACIKLAMALARI WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI = @AlisSatisTipi";
 
+                using (var islem = VeritabaniIslemi.Baslat())
                 using (var connection = new SqlConnection(connectionString))
                 {
                     await connection.OpenAsync();
@@ -2365,6 +2373,7 @@ string normalIade)
 
                         await deleteCmd.ExecuteNonQueryAsync();
                     }
+                    islem.Complete();
                 }
                 return Ok("Siparis başarıyla silindi.");
             }
@@ -2382,8 +2391,8 @@ string normalIade)
             string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1";
 
 
-            string connectionString = _configuration.GetConnectionString("MOBILTEG")
-                                   .Replace("MOBILTEG", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
+                                   { InitialCatalog = sirketAdi }.ConnectionString;
 
             using (var conn = new SqlConnection(connectionString))
             using (var cmd = new SqlCommand(query, conn))

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 
 namespace DorraTor.Tests
 {
@@ -34,6 +35,7 @@ namespace DorraTor.Tests
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SK' AND DOVIZKODU = 'TL' AND KDV4TOPLAM = 10"));
             await _f.Post("/api/Siparis/EvrakKaydet", Satir("SK", "S2", 4, 10, 10));
             Assert.Equal(104, Toplam("SK"));
+            Assert.Equal(4, Toplam("SK", "KDV2TOPLAM"), 6); // the company's second rate is 10
             Assert.Equal(2, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SK'"));
             Assert.Equal(1, _f.Sql("SELECT COUNT(*) FROM ZIYARET WHERE EVRAKSERI = 'SK' AND ACIKLAMA = 'Siparis Başladı'"));
 
@@ -85,6 +87,36 @@ namespace DorraTor.Tests
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync("/api/Siparis/DeleteEvrak?" + Evrak("SY"))).StatusCode);
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SY'"));
             Assert.Equal(0, _f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SY'"));
+        }
+
+        [Fact]
+        public async Task AyniSeriliTeklifSatirlariSiparisBasligininToplamlarinaKatilmaz_OtvliSatir()
+        {
+            var teklif = Satir("SW", "S1", 10, 5, 20);
+            teklif["EvrakTipi"] = "TEKLIF";
+            await _f.Post("/api/Siparis/EvrakKaydet", teklif);
+            await _f.Post("/api/Siparis/EvrakKaydet", Satir("SW", "S3", 2, 50, 20));
+            Assert.Equal(120, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SW' AND EVRAKTIPI = 'SIPARIS'")));
+            Assert.Equal(1, _f.Sql("SELECT KALEMADEDI FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SW' AND EVRAKTIPI = 'SIPARIS'"));
+            Assert.Equal(60, Convert.ToDouble(_f.Sql("SELECT GENELTOPLAM FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SW' AND EVRAKTIPI = 'TEKLIF'")));
+            Assert.Equal(0.2, Convert.ToDouble(_f.Sql("SELECT OTVTOPLAMI FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SW' AND STOKKODU = 'S3'")), 6);
+        }
+
+        [Fact]
+        public async Task SonrakiAdimHataVerirse_KaydetVeEvrakSilGeriAlinir()
+        {
+            using var f = new ApiFixture();
+            await f.Post("/api/Siparis/EvrakKaydet", Satir("SB", "S1", 1, 5, 20));
+            // a header of another type already holds series SC number 1, and the company keeps one header per series and number
+            f.Sql("CREATE UNIQUE INDEX TEK_EVRAK ON SIPARISMASTER2 (EVRAKSERI, EVRAKSIRA)");
+            f.Sql("INSERT INTO SIPARISMASTER2 (EVRAKSERI, EVRAKSIRA, TIPI, EVRAKTIPI) VALUES ('SC', 1, 'ALIS', 'SIPARIS')");
+            Assert.Equal(HttpStatusCode.BadRequest, (await f.Istemci.PostAsJsonAsync("/api/Siparis/EvrakKaydet", Satir("SC", "S1", 1, 5, 20))).StatusCode);
+            Assert.Equal(0, f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SC'"));
+
+            f.Sql("DROP TABLE SIPARISACIKLAMALARI"); // the last table the document delete writes
+            Assert.Equal(HttpStatusCode.InternalServerError, (await f.Istemci.DeleteAsync("/api/Siparis/DeleteEvrak?" + Evrak("SB"))).StatusCode);
+            Assert.Equal(1, f.Sql("SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = 'SB'"));
+            Assert.Equal(1, f.Sql("SELECT COUNT(*) FROM SIPARISMASTER2 WHERE EVRAKSERI = 'SB'"));
         }
 
         [Fact]
