@@ -8,12 +8,12 @@ namespace DorraTor.Tests
         readonly ApiFixture _f;
         public TahsilatTests(ApiFixture f) { _f = f; }
 
-        static object Tahsilat(string seri, long sira, double alacak) => new
+        static object Tahsilat(string seri, long sira, double alacak, DateTime? cekVade = null) => new
         {
             KullaniciAdi = "T01", LisansNumarasi = "LIS-T01", SirketAdi = "TEST",
             MusteriKodu = "M1", HareketTuru = "A", Tarih = new DateTime(2026, 3, 10, 9, 0, 0), VadeTarihi = new DateTime(2026, 3, 10), FisNo = seri + sira,
             EvrakSeri = seri, EvrakSiraNo = sira, Aciklama = "Nakit tahsilat", Aciklama2 = "", Borc = 0.0, Alacak = alacak, DovizTipi = "TL", KasaKodu = "K1",
-            EvrakTipi = "TAHSILAT", Enlem = 38.4, Boylam = 27.1, Banka = "", Sube = "", CekNo = "",
+            EvrakTipi = "TAHSILAT", Enlem = 38.4, Boylam = 27.1, Banka = "", Sube = "", CekNo = "", CekVade = cekVade,
         };
 
         async Task Kaydet(object tahsilat) =>
@@ -51,6 +51,19 @@ namespace DorraTor.Tests
             Assert.Equal(true, _f.Sql($"SELECT IPTAL FROM CARIHAREKETLER2 WHERE ID = {id}"));
             Assert.Equal(HttpStatusCode.OK, (await _f.Istemci.DeleteAsync($"/api/Tahsilat/DeleteTahsilatMasraf?id={id}&{ApiFixture.Kimlik}")).StatusCode);
             Assert.Equal(0, _f.Sql($"SELECT COUNT(*) FROM CARIHAREKETLER2 WHERE ID = {id}"));
+        }
+
+        [Fact]
+        public async Task CekVadesiVadeyeYazilir_BaskaPlasiyerinKaydiDegismezIptalVeSilinmez()
+        {
+            await Kaydet(Tahsilat("TC", 1, 500, cekVade: new DateTime(2026, 6, 1)));
+            Assert.Equal(new DateTime(2026, 6, 1), _f.Sql("SELECT VADE FROM CARIHAREKETLER2 WHERE EVRAKSERI = 'TC'"));
+
+            int baskasi = Convert.ToInt32(_f.Sql("INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, EVRAKSERI, EVRAKSIRANO, ALACAK, EVRAKTIPI, AKTARILDI, IPTAL, PLASIYERKODU) VALUES ('M1', 'TD', 1, 70, 'TAHSILAT', 0, 0, 'T03'); SELECT SCOPE_IDENTITY();"));
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.PutAsJsonAsync($"/api/Tahsilat/UpdateTahsilatMasraf?id={baskasi}", Tahsilat("TD", 1, 1))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.PutAsJsonAsync($"/api/Tahsilat/UpdateTahsilatMasrafCancel?id={baskasi}", Tahsilat("TD", 1, 1))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _f.Istemci.DeleteAsync($"/api/Tahsilat/DeleteTahsilatMasraf?id={baskasi}&{ApiFixture.Kimlik}")).StatusCode);
+            Assert.Equal(70, Convert.ToDouble(_f.Sql($"SELECT ALACAK FROM CARIHAREKETLER2 WHERE ID = {baskasi} AND IPTAL = 0")));
         }
 
         [Fact]

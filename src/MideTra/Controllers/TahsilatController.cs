@@ -32,7 +32,7 @@ namespace MideTra.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
             DataTable tableSeri = new DataTable();
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             var sonuc = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
 
@@ -86,7 +86,7 @@ namespace MideTra.Controllers
         private async Task<bool> EvrakSeriKaydiVarmi(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             bool sonuc=false;
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string querySeri = @$"SELECT TOP 1 EVRAKSERI as SONUC 
                  FROM CARIHAREKETLER2
                  WHERE PLASIYERKODU = @KullaniciAdi AND EVRAKTIPI IN ('TAHSILAT','MASRAF')
@@ -122,7 +122,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string querySira = @"SELECT ISNULL(MAX(EVRAKSIRANO),0) AS SONUC 
                          FROM CARIHAREKETLER2
                          WHERE EVRAKTIPI IN ('TAHSILAT','MASRAF') AND EVRAKSERI = @EvrakSeri";
@@ -156,7 +156,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryOdemeTipleri = @"SELECT KODU ,ADI
                                   FROM ODEMETIPLERI
                                   WHERE KASACALISACAK = 1 or KODU='ACIK'";
@@ -188,7 +188,7 @@ namespace MideTra.Controllers
 			if (!isValidUser)
 				return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-			string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+			string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
 			string queryOdemeTipleri = @"SELECT KODU ,ADI
                                   FROM ODEMETIPLERI
                                   WHERE KASACALISACAK = 1";
@@ -220,7 +220,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryDovizTipleri = @"SELECT KODU ,ADI=KODU
                                   FROM DOVIZLER WHERE KODU='TL'
                                   ORDER BY KODU ASC";
@@ -252,7 +252,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryKasalar = @"SELECT KODU ,ADI
                              FROM KASAKODLARI
                              WHERE ODEMETIPIKODU = @OdemeTipi AND DOVIZTIPI = @DovizKodu AND PLASIYERKODU = @KullaniciAdi AND AKTIF=1
@@ -291,9 +291,9 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", model.SirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
             string query = @"INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, TARIH, VADETARIHI, FISNO, EVRAKSERI, EVRAKSIRANO, ACIKLAMA, BORC, ALACAK, PLASIYERKODU, DOVIZTIPI, KASAKODU, EVRAKTIPI, KAYITZAMANI, AKTARILDI, TERMINALID, ENLEM, BOYLAM, TEVKIFATORANI, TEVKIFATTUTARI, EPOSTAGONDERILDIMI, TAKIPNO, GOOGLEADRES, XZRAPORU, ALTDOVIZKURU, KISINO, KISISAYISI, BANKA, SUBE, CEKNO, VADE,ACIKLAMA2,BAKIYE,HAREKETTURU,MIKTAR,DOVIZKURU,DOVIZTUTARI,GUNCELLEMEZAMANI,PORTFOYNO,IPTAL,KARSIMUSTERIKODU,OZELKOD,KARSIREF,KESIDEEDEN,KEFIL,KREDIKARTNO,FATURAEVRAKSERI,FATURAEVRAKSIRA,EPOSTAACIKLAMA,GUNCELLEYEN,BELGENOTU,MASTERGUID,DETAYGUID,MASAKODU,KAYITKIMDEN)
-                 VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, @Vade,@Aciklama2,0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',NEWID(),NEWID(),'','NORVELIA')";
+                 VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, ISNULL(@CekVade, @Vade),@Aciklama2,0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',NEWID(),NEWID(),'','NORVELIA')";
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
@@ -376,7 +376,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", model.SirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -399,7 +399,7 @@ namespace MideTra.Controllers
             // AKTARILDI flag'i 0 ise güncelleme işlemine devam et
             string query = @"UPDATE CARIHAREKETLER2 
                            SET MUSTERIKODU = @MusteriKodu, TARIH = @Tarih, VADETARIHI = @VadeTarihi, FISNO = @FisNo, ACIKLAMA = @Aciklama, BORC = @Borc, ALACAK = @Alacak, DOVIZTIPI = @DovizTipi, KASAKODU = @KasaKodu, GUNCELLEMEZAMANI = GETDATE(), GUNCELLEYEN = @KullaniciAdi
-                           WHERE ID = @Id";
+                           WHERE ID = @Id AND PLASIYERKODU = @KullaniciAdi";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(query, conn))
@@ -417,7 +417,7 @@ namespace MideTra.Controllers
                     cmd.Parameters.AddWithValue("@KullaniciAdi", model.KullaniciAdi);
 
                     await conn.OpenAsync();
-                    await cmd.ExecuteNonQueryAsync();
+                    if (await cmd.ExecuteNonQueryAsync() == 0) return NotFound("Tahsilat/Masraf kaydı bulunamadı.");
                     conn.Close();
                 }
             }
@@ -432,7 +432,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", model.SirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -455,7 +455,7 @@ namespace MideTra.Controllers
             // AKTARILDI flag'i 0 ise güncelleme işlemine devam et
             string query = @"UPDATE CARIHAREKETLER2 
                            SET IPTAL=1, GUNCELLEMEZAMANI = GETDATE(), GUNCELLEYEN = @KullaniciAdi
-                           WHERE ID = @Id";
+                           WHERE ID = @Id AND PLASIYERKODU = @KullaniciAdi";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(query, conn))
@@ -464,7 +464,7 @@ namespace MideTra.Controllers
                     cmd.Parameters.AddWithValue("@KullaniciAdi", model.KullaniciAdi);
 
                     await conn.OpenAsync();
-                    await cmd.ExecuteNonQueryAsync();
+                    if (await cmd.ExecuteNonQueryAsync() == 0) return NotFound("Tahsilat/Masraf kaydı bulunamadı.");
                     conn.Close();
                 }
             }
@@ -480,7 +480,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -501,15 +501,16 @@ namespace MideTra.Controllers
             }
 
             // AKTARILDI flag'i 0 ise silme işlemine devam et
-            string query = @"DELETE FROM CARIHAREKETLER2 WHERE ID = @Id";
+            string query = @"DELETE FROM CARIHAREKETLER2 WHERE ID = @Id AND PLASIYERKODU = @KullaniciAdi";
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 using (SqlCommand cmd = new SqlCommand(query, conn))
                 {
                     cmd.Parameters.AddWithValue("@Id", id);
+                    cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
                     await conn.OpenAsync();
-                    await cmd.ExecuteNonQueryAsync();
+                    if (await cmd.ExecuteNonQueryAsync() == 0) return NotFound("Tahsilat/Masraf kaydı bulunamadı.");
                     conn.Close();
                 }
             }
@@ -531,7 +532,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string query = @"UPDATE CARIHAREKETLER2 
                              SET YAZDIRMASAYISI = YAZDIRMASAYISI + 1 
                              WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRANO = @EvrakSira 
@@ -567,7 +568,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
             string query = "SELECT * FROM CARIHAREKETLER2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRANO = @EvrakSiraNo AND EVRAKTIPI IN ('TAHSILAT','MASRAF') AND PLASIYERKODU=@PlasiyerKodu and MUSTERIKODU=@MusteriKodu";
 
             DataTable table = new DataTable();
@@ -598,7 +599,7 @@ namespace MideTra.Controllers
         private async Task<bool> AuthenticateUser(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1";
-            string connectionString = _configuration.GetConnectionString("NORVELIA").Replace("NORVELIA", sirketAdi);
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
