@@ -122,8 +122,9 @@ namespace DorraTor.Tests
         public async Task DepoStokVeAracYuklemeBosaltma()
         {
             await Fatura("DS", "FATURA", "SATIS", "NORMAL", stok: "S3", miktar: 3);
+            await Fatura("DA", "IRSALIYE", "ALIS", "NORMAL", stok: "S1", miktar: 70); // the same net quantity as the transferred movements
             var stok = await _f.Get($"/api/Rapor/GetDepoStokRaporu?{ApiFixture.Kimlik}&depoKodu=1");
-            Assert.Contains(stok.EnumerateArray(), s => s.GetProperty("stokKodu").GetString() == "S1" && s.GetProperty("miktar").GetDouble() == 70 && s.GetProperty("depoAdi").GetString() == "Araç Depo");
+            Assert.Equal(2, stok.EnumerateArray().Count(s => s.GetProperty("stokKodu").GetString() == "S1" && s.GetProperty("miktar").GetDouble() == 70 && s.GetProperty("depoAdi").GetString() == "Araç Depo"));
             Assert.Contains(stok.EnumerateArray(), s => s.GetProperty("stokKodu").GetString() == "S3" && s.GetProperty("miktar").GetDouble() == -3 && s.GetProperty("depoKodu").GetInt32() == 1);
             Assert.Empty((await _f.Get($"/api/Rapor/GetDepoStokRaporu?{ApiFixture.Kimlik}&depoKodu=2")).EnumerateArray());
 
