@@ -9,11 +9,11 @@ namespace DorraTor.Helpers
         {
             if (item == null) return null;
 
-            var properties = typeof(T).GetProperties();
+            var properties = item.GetType().GetProperties();
 
             foreach (var prop in properties)
             {
-                if (!prop.CanWrite) continue;
+                if (!prop.CanWrite || prop.GetIndexParameters().Length > 0) continue;
 
                 var value = prop.GetValue(item);
                 if (value != null) continue; // if it's not null, do nothing
