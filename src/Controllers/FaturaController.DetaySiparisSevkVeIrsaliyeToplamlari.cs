@@ -163,7 +163,7 @@ VALUES
     '', -- KAMPANYASTOKKODU
     0, -- KAMPANYAMIKTAR
     '', -- KAMPANYABIRIMKODU
-    @NorveliaZaman, -- ZAMAN
+    @MobiltegZaman, -- ZAMAN
     @NormalIade, -- NORMALIADE
     '', -- PROJEKODU
     '', -- YETKIKODU
@@ -230,7 +230,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@OtvToplami", otvTutari);
                 cmd.Parameters.AddWithValue("@MasterGuid", request.MasterGuid);
                 cmd.Parameters.AddWithValue("@DetayGuid", request.DetayGuid);
-                cmd.Parameters.AddWithValue("@NorveliaZaman", request.MobiltegZaman);
+                cmd.Parameters.AddWithValue("@MobiltegZaman", request.MobiltegZaman);
                 cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
                 cmd.Parameters.AddWithValue("@AlisSatisTipi", request.AlisSatisTipi);
                 cmd.Parameters.AddWithValue("@GirisCikisTipi", request.GirisCikisTipi);

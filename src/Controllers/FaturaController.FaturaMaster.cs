@@ -49,7 +49,7 @@ namespace DorraTor.Controllers
             using var cmd = new SqlCommand(sqlMaster, conn);
 
             // Parametreleri ekle
-            request.FisNo = request.EvrakSeri + (request.EvrakSira).ToString();
+            request.FisNo = request.EvrakSeri + request.EvrakSira.ToString();
             cmd.Parameters.AddWithValue("@EvrakSeri", request.EvrakSeri);
             cmd.Parameters.AddWithValue("@EvrakSira", request.EvrakSira);
             cmd.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
@@ -134,12 +134,12 @@ namespace DorraTor.Controllers
             cmd.Parameters.AddWithValue("@MasterGuid", request.MasterGuid);
             cmd.Parameters.AddWithValue("@EvrakTipi", request.EvrakTipi);
             await cmd.ExecuteNonQueryAsync();
-            string parityQueryMaster = @"INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, TARIH, VADETARIHI, FISNO, EVRAKSERI, EVRAKSIRANO, ACIKLAMA, BORC, ALACAK, PLASIYERKODU, DOVIZTIPI, KASAKODU, EVRAKTIPI, NORMALIADE,KAYITZAMANI, AKTARILDI, TERMINALID, ENLEM, BOYLAM, TEVKIFATORANI, TEVKIFATTUTARI, EPOSTAGONDERILDIMI, TAKIPNO, GOOGLEADRES, XZRAPORU, ALTDOVIZKURU, KISINO, KISISAYISI, BANKA, SUBE, CEKNO, VADE,ACIKLAMA2,BAKIYE,HAREKETTURU,MIKTAR,DOVIZKURU,DOVIZTUTARI,GUNCELLEMEZAMANI,PORTFOYNO,IPTAL,KARSIMUSTERIKODU,OZELKOD,KARSIREF,KESIDEEDEN,KEFIL,KREDIKARTNO,FATURAEVRAKSERI,FATURAEVRAKSIRA,EPOSTAACIKLAMA,GUNCELLEYEN,BELGENOTU,MASTERGUID,DETAYGUID,MASAKODU,KAYITKIMDEN)
+            string sqlCari = @"INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, TARIH, VADETARIHI, FISNO, EVRAKSERI, EVRAKSIRANO, ACIKLAMA, BORC, ALACAK, PLASIYERKODU, DOVIZTIPI, KASAKODU, EVRAKTIPI, NORMALIADE,KAYITZAMANI, AKTARILDI, TERMINALID, ENLEM, BOYLAM, TEVKIFATORANI, TEVKIFATTUTARI, EPOSTAGONDERILDIMI, TAKIPNO, GOOGLEADRES, XZRAPORU, ALTDOVIZKURU, KISINO, KISISAYISI, BANKA, SUBE, CEKNO, VADE,ACIKLAMA2,BAKIYE,HAREKETTURU,MIKTAR,DOVIZKURU,DOVIZTUTARI,GUNCELLEMEZAMANI,PORTFOYNO,IPTAL,KARSIMUSTERIKODU,OZELKOD,KARSIREF,KESIDEEDEN,KEFIL,KREDIKARTNO,FATURAEVRAKSERI,FATURAEVRAKSIRA,EPOSTAACIKLAMA,GUNCELLEYEN,BELGENOTU,MASTERGUID,DETAYGUID,MASAKODU,KAYITKIMDEN)
                  VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi,@NormalIade, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, @Vade,'AND',0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',@MasterGuid,NEWID(),'','NORVELIA')";
 
-            using (var cmdTransMaster = new SqlCommand(parityQueryMaster, conn))
+            using (var cmdTransMaster = new SqlCommand(sqlCari, conn))
             {
-                request.FisNo = request.EvrakSeri + (request.EvrakSira).ToString();
+                request.FisNo = request.EvrakSeri + request.EvrakSira.ToString();
                 cmdTransMaster.Parameters.AddWithValue("@MusteriKodu", request.MusteriKodu);
                 cmdTransMaster.Parameters.AddWithValue("@Tarih", request.EvrakTarihi);
                 cmdTransMaster.Parameters.AddWithValue("@VadeTarihi", request.OdemeTarihi);

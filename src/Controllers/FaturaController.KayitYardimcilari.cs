@@ -103,9 +103,7 @@ ORDER BY TARIH DESC";
             using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@CurrencyCode", currencyCode);
-                object? result = null;
-
-                result = await cmd.ExecuteScalarAsync();
+                object? result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
                     dovizKuru = Convert.ToDouble(result);
@@ -130,9 +128,7 @@ ORDER BY ID DESC";
             {
                 cmd.Parameters.AddWithValue("@DocumentSerial", documentSerial);
                 cmd.Parameters.AddWithValue("@DocumentNumber", documentNumber);
-                object? result = null;
-
-                result = await cmd.ExecuteScalarAsync();
+                object? result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
                     keyFieldValue = result.ToString();
@@ -144,10 +140,10 @@ ORDER BY ID DESC";
 
         private async Task<string> GetMasterGuidValue(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            string keyFieldValue = "";
+            string masterGuid = "";
 
             string query = @"
-SELECT TOP 1 MASTERGUID AS KeyFieldValue
+SELECT TOP 1 MASTERGUID
 FROM STOKHAR2
 WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi
 ORDER BY ID DESC";
@@ -160,22 +156,21 @@ ORDER BY ID DESC";
                 cmd.Parameters.AddWithValue("@GirisCikisTipi", girisCikisTipi);
                 cmd.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
 
-                object? result = null;
-                result = await cmd.ExecuteScalarAsync();
+                object? result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
-                    keyFieldValue = result.ToString();
+                    masterGuid = result.ToString();
                 }
             }
-            return keyFieldValue;
+            return masterGuid;
         }
 
         private async Task<int> GetNewLineNumber(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            int keyFieldValue = 0;
+            int siraNo = 0;
 
             string query = @"
-SELECT ISNULL(MAX(SIRANO), 0) + 1 AS KeyFieldValue
+SELECT ISNULL(MAX(SIRANO), 0) + 1 AS SIRANO
 FROM STOKHAR2
 WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
@@ -186,23 +181,21 @@ WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@Alis
                 cmd.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                 cmd.Parameters.AddWithValue("@GirisCikisTipi", girisCikisTipi);
                 cmd.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
-                object? result = null;
-
-                result = await cmd.ExecuteScalarAsync();
+                object? result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
-                    keyFieldValue = int.Parse(result.ToString());
+                    siraNo = int.Parse(result.ToString());
                 }
 
             }
-            return keyFieldValue;
+            return siraNo;
         }
         private async Task<int> GetKalemAdedi(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            int keyFieldValue = 0;
+            int kalemAdedi = 0;
 
             string query = @"
-SELECT count(*) AS KeyFieldValue
+SELECT count(*) AS KALEMADEDI
 FROM STOKHAR2
 WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
@@ -213,16 +206,14 @@ WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@Alis
                 cmd.Parameters.AddWithValue("@AlisSatisTipi", alisSatisTipi);
                 cmd.Parameters.AddWithValue("@GirisCikisTipi", girisCikisTipi);
                 cmd.Parameters.AddWithValue("@EvrakTipi", evrakTipi);
-                object? result = null;
-
-                result = await cmd.ExecuteScalarAsync();
+                object? result = await cmd.ExecuteScalarAsync();
                 if (result != null)
                 {
-                    keyFieldValue = int.Parse(result.ToString());
+                    kalemAdedi = int.Parse(result.ToString());
                 }
 
             }
-            return keyFieldValue;
+            return kalemAdedi;
         }
 
         private async Task<bool> CheckIfNewDocument(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
@@ -255,14 +246,11 @@ WHERE MUSTERIKODU = @MusteriKodu";
             using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
-                object? id = null;
-                int v;
+                object? result = await cmd.ExecuteScalarAsync();
 
-                id = await cmd.ExecuteScalarAsync();
-
-                if (id != null && int.TryParse(id.ToString(), out v))
+                if (result != null && int.TryParse(result.ToString(), out int ortalamaVade))
                 {
-                    return v;
+                    return ortalamaVade;
                 }
 
 
@@ -281,16 +269,12 @@ WHERE STOKKODU = @StokKodu";
             using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@StokKodu", stokKodu);
-                object? id = null;
-                double v;
-
-                id = await cmd.ExecuteScalarAsync();
-                if (id != null && double.TryParse(id.ToString(), out v) && v > 0)
+                object? result = await cmd.ExecuteScalarAsync();
+                if (result != null && double.TryParse(result.ToString(), out double otvOrani) && otvOrani > 0)
                 {
-                    double otvTutari = (miktar * v / 100);
-                    double otvToplami = (miktar * v);
+                    double otvTutari = (miktar * otvOrani / 100);
 
-                    return (v, otvTutari);
+                    return (otvOrani, otvTutari);
                 }
 
             }
@@ -329,7 +313,7 @@ WHERE STOKKODU = @StokKodu";
 
             )
         {
-            string requestFatura = $@"
+            string insertQuery = @"
         INSERT INTO IRSALIYEMASTER2
         (
             EVRAKSERI, EVRAKSIRA, MUSTERIKODU, TIPI, FISNO, TARIH, ODEMETARIHI, MALFAZLASIKDV, 
@@ -366,7 +350,7 @@ WHERE STOKKODU = @StokKodu";
         )
     ";
 
-            using (SqlCommand cmd = new SqlCommand(requestFatura, conn))
+            using (SqlCommand cmd = new SqlCommand(insertQuery, conn))
             {
                 request.FisNo = request.EvrakSeri + request.EvrakSira.ToString();
 

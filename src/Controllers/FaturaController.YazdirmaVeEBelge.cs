@@ -101,8 +101,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
         public async Task<IActionResult> SetEvrakYazdirildi(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri, long evrakSira, string alisSatisTipi, string evrakTipi, string normalIade)
         {
 
-            var user = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
-            if (!user)
+            bool isAuthenticated = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
+            if (!isAuthenticated)
             {
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
             }
@@ -145,8 +145,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
         public async Task<IActionResult> SetEBelgeFisNo(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri, long evrakSira, string alisSatisTipi, string evrakTipi, string normalIade, string belgeTuru)
         {
 
-            var user = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
-            if (!user)
+            bool isAuthenticated = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
+            if (!isAuthenticated)
             {
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
             }
@@ -178,8 +178,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
         public async Task<IActionResult> SetEBelgeFisNoIsDeleted(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri, long evrakSira, string alisSatisTipi, string evrakTipi, string normalIade, string belgeTuru)
         {
 
-            var user = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
-            if (!user)
+            bool isAuthenticated = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
+            if (!isAuthenticated)
             {
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
             }
@@ -211,8 +211,8 @@ WHERE TM.EVRAKSERI = @DocumentSerial AND TM.EVRAKSIRA = @DocumentNumber AND TM.E
         public async Task<IActionResult> EvrakKaydetSp(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string EvrakSeri, long EvrakSira, DateTime Tarih, DateTime TeslimTarihi, string Tipi, string Cinsi, int Sirano, string MusteriKodu, string StokKodu, double Fiyat, double Miktar, string BirimKodu, double AraToplam, double Iskonto1, double Iskonto2, double Iskonto3, double Iskonto4, double KdvOrani, double KdvToplami, string Aciklama, string Aciklama2, int DepoKodu, string DovizTipi, string OzelKod, int AdresNo, double Enlem, double Boylam)
         {
 
-            var user = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
-            if (!user)
+            bool isAuthenticated = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
+            if (!isAuthenticated)
             {
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
             }

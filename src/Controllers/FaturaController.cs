@@ -11,7 +11,7 @@ namespace DorraTor.Controllers
 {
     [ApiController]
     [Route("api/[controller]")]
-    public partial class FaturaController : Microsoft.AspNetCore.Mvc.ControllerBase
+    public partial class FaturaController : ControllerBase
     {
         private readonly IConfiguration _configuration;
 
@@ -366,35 +366,24 @@ namespace DorraTor.Controllers
                 { 
                     await conn.OpenAsync();
 
-                    string newMasterGuid = Guid.NewGuid().ToString();
-                    string newDetayGuid = Guid.NewGuid().ToString();
-                    request.MasterGuid = newMasterGuid;
-                    request.DetayGuid = newDetayGuid;
+                    request.MasterGuid = Guid.NewGuid().ToString();
+                    request.DetayGuid = Guid.NewGuid().ToString();
                     bool isNewDocument = await CheckIfNewDocument(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     if (!isNewDocument)
                     {
-                        object masterGuidObj = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                        string masterGuid = masterGuidObj.ToString();
-                        request.MasterGuid = masterGuid.ToString();
+                        request.MasterGuid = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     }
 
-                    int newSiraNo = await GetNewLineNumber(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.SiraNo = newSiraNo;
+                    request.SiraNo = await GetNewLineNumber(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
-                    int mobiltegZaman = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-                    request.MobiltegZaman = mobiltegZaman;
+                    request.MobiltegZaman = (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
                     var kdvRates = await GetKdvOranlari(conn);
-                    double kdv1Ts = kdvRates.Kdv1;
-                    double kdv8Ts = kdvRates.Kdv2;
-                    double kdv18Ts = kdvRates.Kdv3;
-                    double kdv2Ts = kdvRates.Kdv4;
-                    double kdv25Ts = kdvRates.Kdv5;
-                    request.Kdv1 = kdv1Ts;
-                    request.Kdv2 = kdv8Ts;
-                    request.Kdv3 = kdv18Ts;
-                    request.Kdv4 = kdv2Ts;
-                    request.Kdv5 = kdv25Ts;
+                    request.Kdv1 = kdvRates.Kdv1;
+                    request.Kdv2 = kdvRates.Kdv2;
+                    request.Kdv3 = kdvRates.Kdv3;
+                    request.Kdv4 = kdvRates.Kdv4;
+                    request.Kdv5 = kdvRates.Kdv5;
                     int ortalamaVade = await GetOrtalamaVade(conn, request.MusteriKodu);
                     double dovizKuru = await GetDovizKuru(conn, request.MusteriKodu, request.DovizTipi);
                     if (dovizKuru > 1)
@@ -410,30 +399,24 @@ namespace DorraTor.Controllers
                         request.SatirIskontoToplamiM = request.SatirIskontoToplamiM / dovizKuru;
                     }
                     var otvResult = await GetOtvTutari(conn, request.StokKodu, request.Miktar);
-                    double otvOran = otvResult.OtvOrani;
-                    double OtvTutar = otvResult.OtvTutari;
-                    if (OtvTutar > 0)
-                        otvOran = (OtvTutar * request.SatirKdvOrani / 100);
+                    double otvTutari = otvResult.OtvTutari;
+                    double otvVergi;
+                    if (otvTutari > 0)
+                        otvVergi = (otvTutari * request.SatirKdvOrani / 100);
                     else
-                        otvOran = 0;
+                        otvVergi = 0;
 
-                    double SatirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
-                    double lineKdvTutari = SatirAraToplam * request.SatirKdvOrani / 100;
-                    double SatirGenelToplam = SatirAraToplam + lineKdvTutari;
+                    double satirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
+                    double satirKdvTutari = satirAraToplam * request.SatirKdvOrani / 100;
+                    double satirGenelToplam = satirAraToplam + satirKdvTutari;
 
-
-                    double satirAraToplam = SatirAraToplam;
-                    double satirKdvTutari = lineKdvTutari;
-                    double satirGenelToplam = SatirGenelToplam;
-
-                    await InsertEvrakDetayAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, OtvTutar, otvOran);
-                    int kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.KalemAdedi = kalemAdedi;
-                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    await InsertEvrakDetayAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, otvTutari, otvVergi);
+                    request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? satirKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? satirKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? satirKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? satirKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? satirKdvTutari : 0;
 
                     if (isNewDocument)
                     {
@@ -447,10 +430,10 @@ namespace DorraTor.Controllers
                     await UpdateEvrakFaturaMasterAsync(conn, request);
                     await UpdateCariHareketAsync(conn, request);
 
-                    string KeyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
+                    string keyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
                     islem.Complete();
 
-                    return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = KeyFieldValue});
+                    return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = keyFieldValue});
                 }
 
             }
@@ -480,35 +463,24 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    string newMasterGuid = Guid.NewGuid().ToString();
-                    string newDetayGuid = Guid.NewGuid().ToString();
-                    request.MasterGuid = newMasterGuid;
-                    request.DetayGuid = newDetayGuid;
+                    request.MasterGuid = Guid.NewGuid().ToString();
+                    request.DetayGuid = Guid.NewGuid().ToString();
                     bool isNewDocument = await CheckIfNewDocument(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     if (!isNewDocument)
                     {
-                        object masterGuidObj = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                        string masterGuid = masterGuidObj.ToString();
-                        request.MasterGuid = masterGuid.ToString();
+                        request.MasterGuid = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     }
 
-                    int newSiraNo = await GetNewLineNumber(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.SiraNo = newSiraNo;
+                    request.SiraNo = await GetNewLineNumber(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
-                    int mobiltegZaman = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-                    request.MobiltegZaman = mobiltegZaman;
+                    request.MobiltegZaman = (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
                     var kdvRates = await GetKdvOranlari(conn);
-                    double kdv1Ts = kdvRates.Kdv1;
-                    double kdv8Ts = kdvRates.Kdv2;
-                    double kdv18Ts = kdvRates.Kdv3;
-                    double kdv2Ts = kdvRates.Kdv4;
-                    double kdv25Ts = kdvRates.Kdv5;
-                    request.Kdv1 = kdv1Ts;
-                    request.Kdv2 = kdv8Ts;
-                    request.Kdv3 = kdv18Ts;
-                    request.Kdv4 = kdv2Ts;
-                    request.Kdv5 = kdv25Ts;
+                    request.Kdv1 = kdvRates.Kdv1;
+                    request.Kdv2 = kdvRates.Kdv2;
+                    request.Kdv3 = kdvRates.Kdv3;
+                    request.Kdv4 = kdvRates.Kdv4;
+                    request.Kdv5 = kdvRates.Kdv5;
                     int ortalamaVade = await GetOrtalamaVade(conn, request.MusteriKodu);
                     double dovizKuru = await GetDovizKuru(conn, request.MusteriKodu, request.DovizTipi);
                     if (dovizKuru > 1)
@@ -524,30 +496,24 @@ namespace DorraTor.Controllers
                         request.SatirIskontoToplamiM = request.SatirIskontoToplamiM / dovizKuru;
                     }
                     var otvResult = await GetOtvTutari(conn, request.StokKodu, request.Miktar);
-                    double otvOran = otvResult.OtvOrani;
-                    double OtvTutar = otvResult.OtvTutari;
-                    if (OtvTutar > 0)
-                        otvOran = (OtvTutar * request.SatirKdvOrani / 100);
+                    double otvTutari = otvResult.OtvTutari;
+                    double otvVergi;
+                    if (otvTutari > 0)
+                        otvVergi = (otvTutari * request.SatirKdvOrani / 100);
                     else
-                        otvOran = 0;
+                        otvVergi = 0;
 
-                    double SatirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
-                    double lineKdvTutari = SatirAraToplam * request.SatirKdvOrani / 100;
-                    double SatirGenelToplam = SatirAraToplam + lineKdvTutari;
+                    double satirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
+                    double satirKdvTutari = satirAraToplam * request.SatirKdvOrani / 100;
+                    double satirGenelToplam = satirAraToplam + satirKdvTutari;
 
-
-                    double satirAraToplam = SatirAraToplam;
-                    double satirKdvTutari = lineKdvTutari;
-                    double satirGenelToplam = SatirGenelToplam;
-
-                    await InsertEvrakDetaySiparisSevkAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, OtvTutar, otvOran);
-                    int kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.KalemAdedi = kalemAdedi;
-                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    await InsertEvrakDetaySiparisSevkAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, otvTutari, otvVergi);
+                    request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? satirKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? satirKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? satirKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? satirKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? satirKdvTutari : 0;
 
                     if (isNewDocument)
                     {
@@ -560,7 +526,7 @@ namespace DorraTor.Controllers
                     await UpdateEvrakMasterSiparisSevkAsync(conn, request);
                     await UpdateEvrakFaturaMasterSiparisSevkAsync(conn, request);
                     await UpdateCariHareketSiparisSevkAsync(conn, request);
-                    if (request.SiparisDetay != null & isNewDocument)
+                    if (request.SiparisDetay != null && isNewDocument)
                     {
                         await UpdateSiparisDetaySiparisSevkAsync(conn, request);
                         await InsertEvrakBaglama(conn, request);
@@ -570,10 +536,10 @@ namespace DorraTor.Controllers
                         await UpdateSiparisDetayAsync(conn, request);
                     }
 
-                    string KeyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
+                    string keyFieldValue = await GetKeyFieldValue(conn, request.EvrakSeri, request.EvrakSira);
                     islem.Complete();
 
-                    return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = KeyFieldValue });
+                    return Ok(new { Message = "Fatura başarıyla kaydedildi.", AutoCode = keyFieldValue });
                 }
 
             }
