@@ -8,7 +8,6 @@ using System.Data.SqlClient;
 using System.Threading.Tasks;
 using DorraTor.Models;
 using DorraTor.Helpers;
-using DorraTor.Controllers;
 
 namespace DorraTor.Controllers
 {
@@ -228,26 +227,18 @@ string sirketAdi)
                     bool isNewDocument = await CheckIfNewDocument(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     if (!isNewDocument)
                     {
-                        request.MasterGuid = (await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi)).ToString();
+                        request.MasterGuid = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     }
 
-                    var lineNumber = await GetNewLineNumber(conn, request.EvrakSeri, (long)request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.SiraNo = lineNumber;
-                    int mobiltegZaman = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-                    request.MobiltegZaman = mobiltegZaman;
-                    var KdvOranlari = await GetKdvOranlari(conn);
+                    request.SiraNo = await GetNewLineNumber(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
+                    request.MobiltegZaman = (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+                    var kdvOranlari = await GetKdvOranlari(conn);
 
-                    double evrakKdv1Toplami = KdvOranlari.Kdv1;
-                    double evrakKdv2Toplami = KdvOranlari.Kdv2;
-                    double evrakKdv3Toplami = KdvOranlari.Kdv3;
-                    double evrakKdv4Toplami = KdvOranlari.Kdv4;
-                    double evrakKdv5Toplami = KdvOranlari.Kdv5;
-
-                    request.Kdv1 = evrakKdv1Toplami;
-                    request.Kdv2 = evrakKdv2Toplami;
-                    request.Kdv3 = evrakKdv3Toplami;
-                    request.Kdv4 = evrakKdv4Toplami;
-                    request.Kdv5 = evrakKdv5Toplami;
+                    request.Kdv1 = kdvOranlari.Kdv1;
+                    request.Kdv2 = kdvOranlari.Kdv2;
+                    request.Kdv3 = kdvOranlari.Kdv3;
+                    request.Kdv4 = kdvOranlari.Kdv4;
+                    request.Kdv5 = kdvOranlari.Kdv5;
 
 
                     var lineOrtalamaVade = await GetOrtalamaVade(conn, request.MusteriKodu);
@@ -283,15 +274,14 @@ string sirketAdi)
 
                     await InsertEvrakDetayAsync(conn, request, satirAraToplam, lineKdvTutari, satirGenelToplam, otvTutari, otvVergi);
 
-                    var kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, (long)request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.KalemAdedi = kalemAdedi;
+                    request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     
                     if (isNewDocument)
@@ -342,26 +332,17 @@ string sirketAdi)
                     bool isNewDocument = await CheckIfNewDocument(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     if (!isNewDocument)
                     {
-                        request.MasterGuid = (await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi)).ToString();
+                        request.MasterGuid = await GetMasterGuidValue(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
                     }
 
-                    var lineNumber = request.SiraNo;
-                    request.SiraNo = lineNumber;
-                    int mobiltegZaman = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-                    request.MobiltegZaman = mobiltegZaman;
-                    var KdvOranlari = await GetKdvOranlari(conn);
+                    request.MobiltegZaman = (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+                    var kdvOranlari = await GetKdvOranlari(conn);
 
-                    double evrakKdv1Toplami = KdvOranlari.Kdv1;
-                    double evrakKdv2Toplami = KdvOranlari.Kdv2;
-                    double evrakKdv3Toplami = KdvOranlari.Kdv3;
-                    double evrakKdv4Toplami = KdvOranlari.Kdv4;
-                    double evrakKdv5Toplami = KdvOranlari.Kdv5;
-
-                    request.Kdv1 = evrakKdv1Toplami;
-                    request.Kdv2 = evrakKdv2Toplami;
-                    request.Kdv3 = evrakKdv3Toplami;
-                    request.Kdv4 = evrakKdv4Toplami;
-                    request.Kdv5 = evrakKdv5Toplami;
+                    request.Kdv1 = kdvOranlari.Kdv1;
+                    request.Kdv2 = kdvOranlari.Kdv2;
+                    request.Kdv3 = kdvOranlari.Kdv3;
+                    request.Kdv4 = kdvOranlari.Kdv4;
+                    request.Kdv5 = kdvOranlari.Kdv5;
 
 
                     var lineOrtalamaVade = await GetOrtalamaVade(conn, request.MusteriKodu);
@@ -397,15 +378,14 @@ string sirketAdi)
 
                     await UpdateEvrakDetayAsync(conn, request, satirAraToplam, lineKdvTutari, satirGenelToplam, otvTutari, otvVergi);
 
-                    var kalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, (long)request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
-                    request.KalemAdedi = kalemAdedi;
+                    request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
 
                     
 
@@ -463,13 +443,13 @@ string sirketAdi)
         {
             string keyFieldValue = ""; 
 
-            string dovizKuruSorgusu = @"
+            string query = @"
         SELECT TOP 1 CAST(ID AS NVARCHAR(20)) AS KeyFieldValue
         FROM SIPARISDETAY2
         WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber
         ORDER BY ID DESC";
 
-            using (SqlCommand cmd = new SqlCommand(dovizKuruSorgusu, conn))
+            using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@DocumentSerial", documentSerial);
                 cmd.Parameters.AddWithValue("@DocumentNumber", documentNumber);
@@ -486,15 +466,15 @@ string sirketAdi)
 
         private async Task<string> GetMasterGuidValue(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            string keyFieldValue = "";
+            string masterGuid = "";
 
-            string dovizKuruSorgusu = @"
-        SELECT TOP 1 MASTERGUID AS KeyFieldValue
+            string query = @"
+        SELECT TOP 1 MASTERGUID
         FROM SIPARISDETAY2
         WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi
         ORDER BY ID DESC";
 
-            using (SqlCommand cmd = new SqlCommand(dovizKuruSorgusu, conn))
+            using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@DocumentSerial", documentSerial);
                 cmd.Parameters.AddWithValue("@DocumentNumber", documentNumber);
@@ -505,23 +485,23 @@ string sirketAdi)
 
                 if (result != null)
                 {
-                    keyFieldValue = result.ToString();
+                    masterGuid = result.ToString();
                 }
             }
 
-            return keyFieldValue;
+            return masterGuid;
         }
 
         private async Task<int> GetNewLineNumber(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            int keyFieldValue = 0;
+            int siraNo = 0;
 
-            string dovizKuruSorgusu = @"
-        SELECT ISNULL(MAX(SIRANO), 0) + 1 AS KeyFieldValue
+            string query = @"
+        SELECT ISNULL(MAX(SIRANO), 0) + 1 AS SIRANO
         FROM SIPARISDETAY2
         WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
-            using (SqlCommand cmd = new SqlCommand(dovizKuruSorgusu, conn))
+            using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@DocumentSerial", documentSerial);
                 cmd.Parameters.AddWithValue("@DocumentNumber", documentNumber);
@@ -532,24 +512,24 @@ string sirketAdi)
 
                 if (result != null)
                 {
-                    keyFieldValue = int.Parse(result.ToString());
+                    siraNo = int.Parse(result.ToString());
                 }
             }
 
-            return keyFieldValue;
+            return siraNo;
         }
 
 
         private async Task<int> GetKalemAdedi(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
-            int keyFieldValue = 0;
+            int kalemAdedi = 0;
 
-            string dovizKuruSorgusu = @"
-        SELECT count(*) AS KeyFieldValue
+            string query = @"
+        SELECT count(*) AS KALEMADEDI
         FROM SIPARISDETAY2
         WHERE EVRAKSERI = @DocumentSerial AND EVRAKSIRA = @DocumentNumber AND TIPI=@AlisSatisTipi and GIRISCIKISTIPI=@GirisCikisTipi AND EVRAKTIPI=@EvrakTipi";
 
-            using (SqlCommand cmd = new SqlCommand(dovizKuruSorgusu, conn))
+            using (SqlCommand cmd = new SqlCommand(query, conn))
             {
                 cmd.Parameters.AddWithValue("@DocumentSerial", documentSerial);
                 cmd.Parameters.AddWithValue("@DocumentNumber", documentNumber);
@@ -560,11 +540,11 @@ string sirketAdi)
 
                 if (result != null)
                 {
-                    keyFieldValue = int.Parse(result.ToString());
+                    kalemAdedi = int.Parse(result.ToString());
                 }
             }
 
-            return keyFieldValue;
+            return kalemAdedi;
         }
         private async Task<bool> CheckIfNewDocument(SqlConnection conn, string documentSerial, long documentNumber, string alisSatisTipi, string girisCikisTipi, string evrakTipi)
         {
@@ -610,7 +590,7 @@ string sirketAdi)
             return 0; // Varsayılan değer
         }
 
-        private async Task<(double otvVergi, double otvTutari)> GetOtvTutari(SqlConnection conn, string stokKodu, double miktar)
+        private async Task<(double otvOrani, double otvTutari)> GetOtvTutari(SqlConnection conn, string stokKodu, double miktar)
         {
             string query = @"
         SELECT ISNULL(OTVORANI, 0) 
@@ -622,11 +602,10 @@ string sirketAdi)
                 cmd.Parameters.AddWithValue("@StokKodu", stokKodu);
                 var result = await cmd.ExecuteScalarAsync();
 
-                if (result != null && double.TryParse(result.ToString(), out double otvVergi) && otvVergi > 0)
+                if (result != null && double.TryParse(result.ToString(), out double otvOrani) && otvOrani > 0)
                 {
-                    double otvTutari = miktar * otvVergi / 100;
-                    double tikOtvToplami = miktar * otvVergi;
-                    return (otvVergi, otvTutari);
+                    double otvTutari = miktar * otvOrani / 100;
+                    return (otvOrani, otvTutari);
                 }
             }
 
@@ -2226,14 +2205,14 @@ string normalIade)
 
                 string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG"))
                                    { InitialCatalog = sirketAdi }.ConnectionString;
-                string getTeklifDetayQuery = "SELECT * FROM SIPARISDETAY2 WHERE ID = @ID";
-                SiparisDetayModel teklifDetay = null;
+                string getSiparisDetayQuery = "SELECT * FROM SIPARISDETAY2 WHERE ID = @ID";
+                SiparisDetayModel siparisDetay = null;
                 using (var islem = VeritabaniIslemi.Baslat())
                 using (var connection = new SqlConnection(connectionString))
                 {
                     await connection.OpenAsync();
 
-                    using (var getDetayCmd = new SqlCommand(getTeklifDetayQuery, connection))
+                    using (var getDetayCmd = new SqlCommand(getSiparisDetayQuery, connection))
                     {
                         getDetayCmd.Parameters.AddWithValue("@ID", id);
                         using (var reader = await getDetayCmd.ExecuteReaderAsync())
@@ -2241,7 +2220,7 @@ string normalIade)
                             if (reader.Read())
                             {
                                 // Kayıt bulundu, değerleri al
-                                teklifDetay = new SiparisDetayModel
+                                siparisDetay = new SiparisDetayModel
                                 {
                                     EvrakSeri = reader["EVRAKSERI"].ToString(),
                                     EvrakSira = reader["EVRAKSIRA"] as long?,
@@ -2255,30 +2234,30 @@ string normalIade)
                             }
                         }
                     }
-                    if (teklifDetay == null)
+                    if (siparisDetay == null)
                     {
                         return NotFound("Silinecek kayıt bulunamadı.");
                     }
 
 
                     string deleteSql = "DELETE FROM SIPARISDETAY2 WHERE ID = @ID";
-                    using (var getDetayCmd = new SqlCommand(deleteSql, connection))
+                    using (var deleteCmd = new SqlCommand(deleteSql, connection))
                     {
-                        getDetayCmd.Parameters.AddWithValue("@ID", id);
-                        await getDetayCmd.ExecuteNonQueryAsync();
+                        deleteCmd.Parameters.AddWithValue("@ID", id);
+                        await deleteCmd.ExecuteNonQueryAsync();
                     }
 
-                    await UpdateEvrakMasterByEvrakDetayaGoreAsync(connection, teklifDetay);
+                    await UpdateEvrakMasterByEvrakDetayaGoreAsync(connection, siparisDetay);
                     string countSql = @"SELECT COUNT(*) FROM SIPARISDETAY2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRA = @EvrakSira AND TIPI=@AlisSatisTipi and EVRAKTIPI=@EvrakTipi";
                     int remainingLines = 0;
-                    using (var getDetayCmd = new SqlCommand(countSql, connection))
+                    using (var countCmd = new SqlCommand(countSql, connection))
                     {
-                        getDetayCmd.Parameters.AddWithValue("@EvrakSeri", teklifDetay.EvrakSeri);
-                        getDetayCmd.Parameters.AddWithValue("@EvrakSira", teklifDetay.EvrakSira);
-                        getDetayCmd.Parameters.AddWithValue("@AlisSatisTipi", teklifDetay.Tipi);
-                        getDetayCmd.Parameters.AddWithValue("@EvrakTipi", teklifDetay.EvrakTipi);
+                        countCmd.Parameters.AddWithValue("@EvrakSeri", siparisDetay.EvrakSeri);
+                        countCmd.Parameters.AddWithValue("@EvrakSira", siparisDetay.EvrakSira);
+                        countCmd.Parameters.AddWithValue("@AlisSatisTipi", siparisDetay.Tipi);
+                        countCmd.Parameters.AddWithValue("@EvrakTipi", siparisDetay.EvrakTipi);
 
-                        remainingLines = (int)await getDetayCmd.ExecuteScalarAsync();
+                        remainingLines = (int)await countCmd.ExecuteScalarAsync();
                     }
 
                     if (remainingLines == 0)
@@ -2287,10 +2266,10 @@ string normalIade)
 
                         using (SqlCommand cmdDeleteMaster = new SqlCommand(deleteMasterQuery, connection))
                         {
-                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakSeri", teklifDetay.EvrakSeri);
-                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakSira", teklifDetay.EvrakSira);
-                            cmdDeleteMaster.Parameters.AddWithValue("@AlisSatisTipi", teklifDetay.Tipi);
-                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakTipi", teklifDetay.EvrakTipi);
+                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakSeri", siparisDetay.EvrakSeri);
+                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakSira", siparisDetay.EvrakSira);
+                            cmdDeleteMaster.Parameters.AddWithValue("@AlisSatisTipi", siparisDetay.Tipi);
+                            cmdDeleteMaster.Parameters.AddWithValue("@EvrakTipi", siparisDetay.EvrakTipi);
 
                             await cmdDeleteMaster.ExecuteNonQueryAsync();
                         }
