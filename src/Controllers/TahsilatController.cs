@@ -6,10 +6,9 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using DorraTor.Controllers;
 using DorraTor.Models;
 
-namespace MideTra.Controllers
+namespace DorraTor.Controllers
 {
     [ApiController]
     [Route("api/[controller]")]
@@ -32,11 +31,11 @@ namespace MideTra.Controllers
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
             DataTable tableSeri = new DataTable();
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
-            var sonuc = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
+            bool evrakVarmi = await EvrakSeriKaydiVarmi(kullaniciAdi, lisansNumarasi, sirketAdi);
 
-            if (!sonuc) 
+            if (!evrakVarmi)
             {
                 string querySeri = @"SELECT SONUC='TAH' + @KullaniciAdi";
                 using (SqlConnection conn = new SqlConnection(connectionString))
@@ -56,7 +55,7 @@ namespace MideTra.Controllers
             else
             {
                 // Belirlenen sorgu
-                string querySeri = @$"SELECT TOP 1 EVRAKSERI as SONUC 
+                string querySeri = @"SELECT TOP 1 EVRAKSERI as SONUC 
                  FROM CARIHAREKETLER2
                  WHERE PLASIYERKODU = @KullaniciAdi AND EVRAKTIPI IN ('TAHSILAT','MASRAF')
                  ORDER BY ID DESC";
@@ -86,8 +85,8 @@ namespace MideTra.Controllers
         private async Task<bool> EvrakSeriKaydiVarmi(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             bool sonuc=false;
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
-            string querySeri = @$"SELECT TOP 1 EVRAKSERI as SONUC 
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string querySeri = @"SELECT TOP 1 EVRAKSERI as SONUC 
                  FROM CARIHAREKETLER2
                  WHERE PLASIYERKODU = @KullaniciAdi AND EVRAKTIPI IN ('TAHSILAT','MASRAF')
                  ORDER BY ID DESC";
@@ -122,7 +121,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string querySira = @"SELECT ISNULL(MAX(EVRAKSIRANO),0) AS SONUC 
                          FROM CARIHAREKETLER2
                          WHERE EVRAKTIPI IN ('TAHSILAT','MASRAF') AND EVRAKSERI = @EvrakSeri";
@@ -156,7 +155,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryOdemeTipleri = @"SELECT KODU ,ADI
                                   FROM ODEMETIPLERI
                                   WHERE KASACALISACAK = 1 or KODU='ACIK'";
@@ -188,7 +187,7 @@ namespace MideTra.Controllers
 			if (!isValidUser)
 				return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-			string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+			string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 			string queryOdemeTipleri = @"SELECT KODU ,ADI
                                   FROM ODEMETIPLERI
                                   WHERE KASACALISACAK = 1";
@@ -220,7 +219,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryDovizTipleri = @"SELECT KODU ,ADI=KODU
                                   FROM DOVIZLER WHERE KODU='TL'
                                   ORDER BY KODU ASC";
@@ -252,7 +251,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string queryKasalar = @"SELECT KODU ,ADI
                              FROM KASAKODLARI
                              WHERE ODEMETIPIKODU = @OdemeTipi AND DOVIZTIPI = @DovizKodu AND PLASIYERKODU = @KullaniciAdi AND AKTIF=1
@@ -291,7 +290,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = model.SirketAdi }.ConnectionString;
             string query = @"INSERT INTO CARIHAREKETLER2 (MUSTERIKODU, TARIH, VADETARIHI, FISNO, EVRAKSERI, EVRAKSIRANO, ACIKLAMA, BORC, ALACAK, PLASIYERKODU, DOVIZTIPI, KASAKODU, EVRAKTIPI, KAYITZAMANI, AKTARILDI, TERMINALID, ENLEM, BOYLAM, TEVKIFATORANI, TEVKIFATTUTARI, EPOSTAGONDERILDIMI, TAKIPNO, GOOGLEADRES, XZRAPORU, ALTDOVIZKURU, KISINO, KISISAYISI, BANKA, SUBE, CEKNO, VADE,ACIKLAMA2,BAKIYE,HAREKETTURU,MIKTAR,DOVIZKURU,DOVIZTUTARI,GUNCELLEMEZAMANI,PORTFOYNO,IPTAL,KARSIMUSTERIKODU,OZELKOD,KARSIREF,KESIDEEDEN,KEFIL,KREDIKARTNO,FATURAEVRAKSERI,FATURAEVRAKSIRA,EPOSTAACIKLAMA,GUNCELLEYEN,BELGENOTU,MASTERGUID,DETAYGUID,MASAKODU,KAYITKIMDEN)
                  VALUES (@MusteriKodu, @Tarih, @VadeTarihi, @FisNo, @EvrakSeri, @EvrakSiraNo, @Aciklama, @Borc, @Alacak, @PlasiyerKodu, @DovizTipi, @KasaKodu, @EvrakTipi, GETDATE(), 0, 0, @Enlem, @Boylam, 0, 0, 0, '', '', '', 1, 0, 0, @Banka, @Sube, @CekNo, ISNULL(@CekVade, @Vade),@Aciklama2,0,@HareketTuru,0,1,@DovizTutari,GETDATE(),0,0,@KarsiMusteriKodu,'',0,'','','','',0,'',@Guncelleyen,'',NEWID(),NEWID(),'','NORVELIA')";
 
@@ -376,7 +375,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = model.SirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -432,7 +431,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = model.SirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = model.SirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -480,7 +479,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             // Önce AKTARILDI flag'ini kontrol et
             string checkQuery = @"SELECT ISNULL(AKTARILDI,0) FROM CARIHAREKETLER2 WHERE ID = @Id";
@@ -532,7 +531,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Geçersiz kullanıcı adı veya lisans numarası.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string query = @"UPDATE CARIHAREKETLER2 
                              SET YAZDIRMASAYISI = YAZDIRMASAYISI + 1 
                              WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRANO = @EvrakSira 
@@ -568,7 +567,7 @@ namespace MideTra.Controllers
             if (!isValidUser)
                 return Unauthorized("Kullanıcı doğrulaması başarısız.");
 
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
             string query = "SELECT * FROM CARIHAREKETLER2 WHERE EVRAKSERI = @EvrakSeri AND EVRAKSIRANO = @EvrakSiraNo AND EVRAKTIPI IN ('TAHSILAT','MASRAF') AND PLASIYERKODU=@PlasiyerKodu and MUSTERIKODU=@MusteriKodu";
 
             DataTable table = new DataTable();
@@ -599,7 +598,7 @@ namespace MideTra.Controllers
         private async Task<bool> AuthenticateUser(string kullaniciAdi, string lisansNumarasi, string sirketAdi)
         {
             string query = "SELECT COUNT(*) FROM PLASIYERLER WHERE PLASIYERKODU = @KullaniciAdi AND LISANSNUMARASI = @LisansNumarasi AND AKTIF = 1";
-            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("NORVELIA")) { InitialCatalog = sirketAdi }.ConnectionString;
+            string connectionString = new SqlConnectionStringBuilder(_configuration.GetConnectionString("MOBILTEG")) { InitialCatalog = sirketAdi }.ConnectionString;
 
             using (SqlConnection conn = new SqlConnection(connectionString))
             {

@@ -29,7 +29,6 @@ namespace DorraTor.Tests
             _fabrika = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) => c.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["ConnectionStrings:MOBILTEG"] = Baglanti("MOBILTEG"),
-                ["ConnectionStrings:NORVELIA"] = Baglanti("NORVELIA"),
             })));
             Istemci = _fabrika.CreateClient();
         }
