@@ -169,11 +169,11 @@ namespace DorraTor.Controllers
                     SqlCommand tahsilatCmd = new SqlCommand(tahsilatQuery, conn);
                     tahsilatCmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);                   
 
-                    var tahsilatSayisi = await tahsilatCmd.ExecuteScalarAsync();
+                    var tahsilatToplami = await tahsilatCmd.ExecuteScalarAsync();
 
                     var result = new
                     {
-                        TahsilatSayisi = tahsilatSayisi
+                        TahsilatSayisi = tahsilatToplami
                     };
 
                     return Ok(result);
@@ -215,11 +215,11 @@ namespace DorraTor.Controllers
                     tahsilatCmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
                     tahsilatCmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     tahsilatCmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
-                    var tahsilatSayisi = await tahsilatCmd.ExecuteScalarAsync();
+                    var tahsilatToplami = await tahsilatCmd.ExecuteScalarAsync();
 
                     var result = new
                     {
-                        TahsilatSayisi = tahsilatSayisi
+                        TahsilatSayisi = tahsilatToplami
                     };
 
                     return Ok(result);
@@ -530,7 +530,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string tahsilatRaporuQuery = @" SELECT * FROM  (
+                string masrafRaporuQuery = @" SELECT * FROM  (
         SELECT 
             CH.ID,    
             CH.MUSTERIKODU,
@@ -604,18 +604,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(tahsilatRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(masrafRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
-                    List<TahsilatRaporuModel> tahsilatRaporu = new List<TahsilatRaporuModel>();
+                    List<TahsilatRaporuModel> masrafRaporu = new List<TahsilatRaporuModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
                           
-                            tahsilatRaporu.Add(new TahsilatRaporuModel
+                            masrafRaporu.Add(new TahsilatRaporuModel
                             {
                                 ID = reader["ID"] != DBNull.Value ? Convert.ToInt64(reader["ID"]) : 0,
                                 KullaniciAdi = kullaniciAdi,
@@ -650,7 +650,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(tahsilatRaporu);
+                    return Ok(masrafRaporu);
                 }
             }
             catch (Exception ex)
@@ -967,7 +967,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string teklifRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -985,18 +985,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(teklifRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> teklifRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            teklifRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1022,7 +1022,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(teklifRaporu);
                 }
             }
             catch (Exception ex)
@@ -1045,7 +1045,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string siparisRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1063,18 +1063,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(siparisRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> siparisRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            siparisRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1100,7 +1100,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(siparisRaporu);
                 }
             }
             catch (Exception ex)
@@ -1123,7 +1123,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string siparisRaporuQuery = @"
         SELECT DISTINCT
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1144,18 +1144,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(siparisRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@Tipi", tipi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> siparisRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            siparisRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1181,7 +1181,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(siparisRaporu);
                 }
             }
             catch (Exception ex)
@@ -1204,7 +1204,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string irsaliyeRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1222,18 +1222,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(irsaliyeRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> irsaliyeRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            irsaliyeRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1259,7 +1259,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(irsaliyeRaporu);
                 }
             }
             catch (Exception ex)
@@ -1282,7 +1282,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string faturaRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1300,18 +1300,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(faturaRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> faturaRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            faturaRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1337,7 +1337,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(faturaRaporu);
                 }
             }
             catch (Exception ex)
@@ -1360,7 +1360,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string faturaRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1378,18 +1378,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(faturaRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> faturaRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            faturaRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1415,7 +1415,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(faturaRaporu);
                 }
             }
             catch (Exception ex)
@@ -1438,7 +1438,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string faturaRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1456,18 +1456,18 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(faturaRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> faturaRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            faturaRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1493,7 +1493,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(faturaRaporu);
                 }
             }
             catch (Exception ex)
@@ -1516,7 +1516,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string aracYuklemeRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1534,19 +1534,19 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(aracYuklemeRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
                     cmd.Parameters.AddWithValue("@DepoKodu", depoKodu);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> aracYuklemeRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            aracYuklemeRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1573,7 +1573,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(aracYuklemeRaporu);
                 }
             }
             catch (Exception ex)
@@ -1596,7 +1596,7 @@ namespace DorraTor.Controllers
 
                 string connectionString = _configuration.GetConnectionString("MOBILTEG").Replace("MOBILTEG", sirketAdi);
 
-                string ziyaretRaporuQuery = @"
+                string aracBosaltmaRaporuQuery = @"
         SELECT 
             Z.ID, 
             Z.MUSTERIKODU, 
@@ -1614,19 +1614,19 @@ namespace DorraTor.Controllers
                 {
                     await conn.OpenAsync();
 
-                    SqlCommand cmd = new SqlCommand(ziyaretRaporuQuery, conn);
+                    SqlCommand cmd = new SqlCommand(aracBosaltmaRaporuQuery, conn);
                     cmd.Parameters.AddWithValue("@BaslangicTarihi", baslangicTarihi);
                     cmd.Parameters.AddWithValue("@BitisTarihi", bitisTarihi);
                     cmd.Parameters.AddWithValue("@KullaniciAdi", kullaniciAdi);
                     cmd.Parameters.AddWithValue("@DepoKodu", depoKodu);
 
-                    List<TeklifMasterModel> ziyaretRaporu = new List<TeklifMasterModel>();
+                    List<TeklifMasterModel> aracBosaltmaRaporu = new List<TeklifMasterModel>();
 
                     using (SqlDataReader reader = await cmd.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
-                            ziyaretRaporu.Add(new TeklifMasterModel
+                            aracBosaltmaRaporu.Add(new TeklifMasterModel
                             {
                                 ID = Convert.ToInt32(reader["ID"]),
                                 MusteriKodu = reader["MUSTERIKODU"].ToString(),
@@ -1653,7 +1653,7 @@ namespace DorraTor.Controllers
                         }
                     }
 
-                    return Ok(ziyaretRaporu);
+                    return Ok(aracBosaltmaRaporu);
                 }
             }
             catch (Exception ex)
