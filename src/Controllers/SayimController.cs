@@ -57,7 +57,7 @@ namespace DorraTor.Controllers
         {
             try
             {
-                // 0) Kullanıcı doğrulaması
+                // Kullanıcı doğrulaması
                 bool isAuthorized = await AuthenticateUser(kullaniciAdi, lisansNumarasi, sirketAdi);
                 if (!isAuthorized)
                 {
@@ -122,8 +122,8 @@ namespace DorraTor.Controllers
                     }
                 }
 
-                var combined = DataTableToList(tableSeri);
-                return Ok(combined);
+                var data = DataTableToList(tableSeri);
+                return Ok(data);
             }
             catch (Exception ex)
             {
@@ -173,7 +173,7 @@ namespace DorraTor.Controllers
             }
         }
 
-        // Yeni Metot: GetSonEvrakSira
+        // GET: api/Sayim/GetSonEvrakSira
         [HttpGet]
         [Route("GetSonEvrakSira")]
         public async Task<IActionResult> GetSonEvrakSira(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri)
@@ -273,7 +273,7 @@ namespace DorraTor.Controllers
 
 
 
-        // Yeni endpoint: GetSayimCount
+        // GET: api/Sayim/GetSayimCount
         [HttpGet("GetSayimCount")]
         public async Task<IActionResult> GetSayimCount(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri,string evrakSira)
         {
@@ -643,7 +643,7 @@ namespace DorraTor.Controllers
         }
 
 
-        // BuMetot: EVRAK İÇİNDEKİ SAYIM KAYITLARINI SİLMEK İÇİN
+        // DELETE: api/Sayim/DeleteEvrak, evrak içindeki sayım kayıtlarını siler
         [HttpDelete]
         [Route("DeleteEvrak")]
         public async Task<IActionResult> DeleteEvrak(string kullaniciAdi, string lisansNumarasi, string sirketAdi, string evrakSeri, string evrakSira)
