@@ -4,6 +4,5 @@ namespace DorraTor.Models
 {
     public class FaturaKaydetRequest : TeklifKaydetRequest
     {
-        public int MobiltegZaman { get; set; }
     }
 }

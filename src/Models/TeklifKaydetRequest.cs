@@ -47,7 +47,7 @@ namespace DorraTor.Models
         public string? FisNo { get; set; }
         public string? DovizTipi { get; set; }
         public string? Aciklama { get; set; }
-        public int NorveliaZaman { get; set; }
+        public int MobiltegZaman { get; set; }
         public double Kdv1 { get; set; }
         public double Kdv2 { get; set; }
         public double Kdv3 { get; set; }
