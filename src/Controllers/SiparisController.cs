@@ -269,24 +269,24 @@ string sirketAdi)
                     }
 
                     double satirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
-                    double lineKdvTutari = (satirAraToplam) * request.SatirKdvOrani / 100;
-                    double satirGenelToplam = (satirAraToplam) + lineKdvTutari;
+                    double satirKdvTutari = (satirAraToplam) * request.SatirKdvOrani / 100;
+                    double satirGenelToplam = (satirAraToplam) + satirKdvTutari;
 
-                    await InsertEvrakDetayAsync(conn, request, satirAraToplam, lineKdvTutari, satirGenelToplam, otvTutari, otvVergi);
+                    await InsertEvrakDetayAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, otvTutari, otvVergi);
 
                     request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? satirKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? satirKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? satirKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? satirKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? satirKdvTutari : 0;
 
                     
                     if (isNewDocument)
                     {
-                        await InsertEvrakMasterAsync(conn, request, evrakKdv1Toplami, evrakKdv2Toplami, evrakKdv3Toplami, evrakKdv4Toplami, evrakKdv5Toplami, satirAraToplam, lineKdvTutari, satirGenelToplam);
+                        await InsertEvrakMasterAsync(conn, request, evrakKdv1Toplami, evrakKdv2Toplami, evrakKdv3Toplami, evrakKdv4Toplami, evrakKdv5Toplami, satirAraToplam, satirKdvTutari, satirGenelToplam);
                     }
                     
 
@@ -373,25 +373,25 @@ string sirketAdi)
                     }
 
                     double satirAraToplam = request.SatirToplami - request.SatirIskontoToplami1 - request.SatirIskontoToplami2 - request.SatirIskontoToplami3 - request.SatirIskontoToplami4 - request.SatirIskontoToplamiM;
-                    double lineKdvTutari = (satirAraToplam) * request.SatirKdvOrani / 100;
-                    double satirGenelToplam = (satirAraToplam) + lineKdvTutari;
+                    double satirKdvTutari = (satirAraToplam) * request.SatirKdvOrani / 100;
+                    double satirGenelToplam = (satirAraToplam) + satirKdvTutari;
 
-                    await UpdateEvrakDetayAsync(conn, request, satirAraToplam, lineKdvTutari, satirGenelToplam, otvTutari, otvVergi);
+                    await UpdateEvrakDetayAsync(conn, request, satirAraToplam, satirKdvTutari, satirGenelToplam, otvTutari, otvVergi);
 
                     request.KalemAdedi = await GetKalemAdedi(conn, request.EvrakSeri, request.EvrakSira, request.AlisSatisTipi, request.GirisCikisTipi, request.EvrakTipi);
 
                     // KDV oranlarına göre evrak genel toplamlarını güncelle
-                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? lineKdvTutari : 0;
-                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? lineKdvTutari : 0;
-                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? lineKdvTutari : 0;
-                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? lineKdvTutari : 0;
-                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? lineKdvTutari : 0;
+                    double evrakKdv1Toplami = request.SatirKdvOrani == request.Kdv1 ? satirKdvTutari : 0;
+                    double evrakKdv2Toplami = request.SatirKdvOrani == request.Kdv2 ? satirKdvTutari : 0;
+                    double evrakKdv3Toplami = request.SatirKdvOrani == request.Kdv3 ? satirKdvTutari : 0;
+                    double evrakKdv4Toplami = request.SatirKdvOrani == request.Kdv4 ? satirKdvTutari : 0;
+                    double evrakKdv5Toplami = request.SatirKdvOrani == request.Kdv5 ? satirKdvTutari : 0;
 
                     
 
                     if (isNewDocument)
                     {
-                        await InsertEvrakMasterAsync(conn, request, evrakKdv1Toplami, evrakKdv2Toplami, evrakKdv3Toplami, evrakKdv4Toplami, evrakKdv5Toplami, satirAraToplam, lineKdvTutari, satirGenelToplam);
+                        await InsertEvrakMasterAsync(conn, request, evrakKdv1Toplami, evrakKdv2Toplami, evrakKdv3Toplami, evrakKdv4Toplami, evrakKdv5Toplami, satirAraToplam, satirKdvTutari, satirGenelToplam);
                     }
                     
 
